@@ -303,7 +303,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.AppendFormat("PortalID ({0})", this.PortalID);
             // Any new sensitive field added to this struct must also be abbreviated or masked
             // here, or it appears in logs in full.
-            b.AppendFormat(", Key = ({0})", Common.DataUtilities.Abbreviate(this.Key));
+            b.AppendFormat(", Key = ({0})", DataUtilities.Abbreviate(this.Key));
             b.AppendFormat(", ThirdParty ({0})", ThirdParty);
             b.AppendFormat(", BrowserInfo ({0}) ", this.BrowserInfo);
             b.AppendFormat(", Notes ({0})", this.Notes);
@@ -312,7 +312,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.AppendFormat(", TransactionCode ({0})", this.TransactionCode);
 
             b.AppendFormat(", CardHolderName ({0})", CardHolderName);
-            b.AppendFormat(", CreditCardNumber ({0})", Common.DataUtilities.Abbreviate(CreditCardNumber));
+            b.AppendFormat(", CreditCardNumber ({0})", DataUtilities.Abbreviate(CreditCardNumber));
             b.AppendFormat(", CardType ({0})", CardType);
 
             // Prints "***" whenever a CVV2 is present; a null or empty value is printed as it is,

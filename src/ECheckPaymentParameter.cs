@@ -300,7 +300,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.Append("ECheck Payment Parameter: ");
 
             b.AppendFormat("PortalID ({0})", this.PortalID);
-            b.AppendFormat(", Key ({0})", Common.DataUtilities.Abbreviate(this.Key));
+            b.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(this.Key));
             b.AppendFormat(", ThirdParty ({0})", ThirdParty);
             b.AppendFormat(", BrowserInfo ({0})", this.BrowserInfo);
             b.AppendFormat(", Notes ({0})", this.Notes);
@@ -309,8 +309,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.AppendFormat(", TransactionCode ({0})", this.TransactionCode);
 
             b.AppendFormat(", Name ({0})", Name);
-            b.AppendFormat(", DL ({0})", Common.DataUtilities.Abbreviate(DL));
-            b.AppendFormat(", SS ({0})", Common.DataUtilities.Abbreviate(SS));
+            b.AppendFormat(", DL ({0})", DataUtilities.Abbreviate(DL));
+            b.AppendFormat(", SS ({0})", DataUtilities.Abbreviate(SS));
 
             b.AppendFormat(", CustomerNumber ({0})", CustomerNumber);
             b.AppendFormat(", AccountNumber ({0})", AccountNumber);
@@ -320,9 +320,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.AppendFormat(", FeeAmount ({0})", FeeAmount);
 
             b.AppendFormat(", CheckType ({0})", CheckType);
-            b.AppendFormat(", CheckAccountNumber ({0})", Common.DataUtilities.Abbreviate(CheckAccountNumber));
+            b.AppendFormat(", CheckAccountNumber ({0})", DataUtilities.Abbreviate(CheckAccountNumber));
             b.AppendFormat(", CheckNumber ({0})", CheckNumber);
-            b.AppendFormat(", RoutingNumber ({0})", Common.DataUtilities.Abbreviate(RoutingNumber));
+            b.AppendFormat(", RoutingNumber ({0})", DataUtilities.Abbreviate(RoutingNumber));
 
             b.AppendFormat(", Address ({0})", Address);
             b.AppendFormat(", City ({0})", City);

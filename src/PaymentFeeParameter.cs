@@ -102,7 +102,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             b.Append("Payment Fee Parameter: ");
 
             b.AppendFormat("PortalID ({0})", this.PortalID);
-            b.AppendFormat(", Key ({0})", Common.DataUtilities.Abbreviate(this.Key));
+            b.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(this.Key));
             b.AppendFormat(", ThirdParty ({0})", ThirdParty);
             b.AppendFormat(", BrowserInfo ({0})", this.BrowserInfo);
 

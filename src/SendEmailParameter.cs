@@ -121,7 +121,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             b.AppendFormat(", SMTPDomain ({0})", this.SMTPDomain);
             b.AppendFormat(", SMTPHost ({0})", this.SMTPHost);
-            b.AppendFormat(", SMTPPassword ({0})", Common.DataUtilities.Abbreviate(this.SMTPPassword));
+            b.AppendFormat(", SMTPPassword ({0})", DataUtilities.Abbreviate(this.SMTPPassword));
             b.AppendFormat(", SMTPPort ({0})", this.SMTPPort);
             b.AppendFormat(", SMTPUser ({0})", this.SMTPUser);
             

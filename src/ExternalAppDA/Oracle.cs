@@ -12,7 +12,6 @@ using Advanced.DataProvider.Db;
 using Advanced.DataLibrary;
 using CISEncrypt.Advanced.CIS;
 
-using Advanced.WebService.PaymentGateway.Log;
 using Advanced.WebService.PaymentGateway.DataProvider;
 using Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA;
 using Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA;
@@ -1692,6 +1691,59 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             DataSet retSet = null;
 
             return retSet;
+        }
+
+        /// <summary>
+        /// Reads the encryption settings from the first row of SYS001. IsFilled stays false when
+        /// the query fails, the table is empty, or a value cannot be read.
+        /// </summary>
+        SYS001Info IExternalAppDA.GetSys001Info_V3()
+        {
+            SYS001Info ret = new SYS001Info();
+
+            DataTable dt1 = null;
+            StringBuilder sqlCommand = new StringBuilder();
+
+            try
+            {
+                sqlCommand.Append("SELECT C_ENCKEY, C_SALT, I_ITERATIONS, C_VECTOR ");
+                sqlCommand.Append("FROM CISDATA!SYS001 ");
+
+                string sql = DataUtilities.SQLParse(sqlCommand.ToString(), schema);
+                dt1 = db.GetDataTable(sql, null);
+            }
+            catch (Exception e)
+            {
+                string strData = "GetSys001Info_V3 Error querying the database - " + e.Message;
+                DataUtilities.WriteLog(strData, System.Diagnostics.TraceEventType.Error, "Error");
+            }
+
+            if ((dt1 == null) || (dt1.Rows.Count == 0))
+            {
+                return ret;
+            }
+
+            ret.IsFilled = true;
+
+            try
+            {
+                ret.EncKey = dt1.Rows[0]["C_ENCKEY"].ToString().Trim();
+                ret.Salt = dt1.Rows[0]["C_SALT"].ToString().Trim();
+                ret.Iteration = int.Parse(dt1.Rows[0]["I_ITERATIONS"].ToString().Trim());
+                ret.Vector = dt1.Rows[0]["C_VECTOR"].ToString().Trim();
+            }
+            catch (Exception e)
+            {
+                string strData = "GetSys001Info_V3 Error reading data - " + e.Message;
+                DataUtilities.WriteLog(strData, System.Diagnostics.TraceEventType.Error, "Error");
+                ret.IsFilled = false;
+            }
+            finally
+            {
+                dt1.Dispose();
+            }
+
+            return ret;
         }
 
         #endregion

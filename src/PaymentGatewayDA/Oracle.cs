@@ -567,6 +567,162 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             return desc;
         }
 
+        /// <summary>
+        /// Stores one unprocessed postback row. parameters holds customer, account, payment type,
+        /// PAY006 parent record id, settle code and external source, in that order.
+        /// </summary>
+        bool IPaymentGatewayDA.StorePostbackParameters(int portalID, string[] parameters)
+        {
+            List<DbParameter> dbParams = new List<DbParameter>();
+            StringBuilder qSb = new StringBuilder()
+                .Append("INSERT INTO POSTBACK_DATA ")
+                .Append("(PORTAL_ID, C_CUSTOMER, C_ACCOUNT, PAYMENT_TYPE, PAY006_PARENT_REC_ID, ")
+                .Append("SETTLE_CODE, C_EXTSOURCE, L_PROCESSED) ")
+                .Append("VALUES ")
+                .Append("(:PORTAL_ID, :C_CUSTOMER, :C_ACCOUNT, :PAYMENT_TYPE, :PAY006_PARENT_REC_ID, ")
+                .Append(":SETTLE_CODE, :C_EXTSOURCE, 0) ");
+
+            OracleParameter param = new OracleParameter();
+            param.ParameterName = ":PORTAL_ID";
+            param.OracleType = OracleType.Number;
+            param.Value = portalID;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":C_CUSTOMER";
+            param.OracleType = OracleType.VarChar;
+            param.Value = parameters[0];
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":C_ACCOUNT";
+            param.OracleType = OracleType.VarChar;
+            param.Value = parameters[1];
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":PAYMENT_TYPE";
+            param.OracleType = OracleType.VarChar;
+            param.Value = parameters[2];
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":PAY006_PARENT_REC_ID";
+            param.OracleType = OracleType.Number;
+            param.Value = int.Parse(parameters[3]);
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":SETTLE_CODE";
+            param.OracleType = OracleType.VarChar;
+            param.Value = parameters[4];
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":C_EXTSOURCE";
+            param.OracleType = OracleType.VarChar;
+            param.Value = parameters[5];
+            dbParams.Add(param);
+
+            bool success = true;
+            try
+            {
+                db.Insert(qSb.ToString(), dbParams);
+                DataUtilities.WriteLog("Oracle : StorePostbackParameters sucess.", TraceEventType.Information, "Information");
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : StorePostbackParameters error: " + err.Message, TraceEventType.Error, "Error");
+                success = false;
+            }
+
+            return success;
+        }
+
+        /// <summary>
+        /// Returns portal id, payment type and PAY006 parent record id of the newest unprocessed
+        /// matching row, and marks every matching row processed. Returns null when none is left.
+        /// </summary>
+        string[] IPaymentGatewayDA.RetrievePostbackParameters(int PortalID, string Customer, string Account, string ExtSource, string SettleCode)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Customer ({0})", Customer);
+            sb.AppendFormat(", Account ({0})", Account);
+            sb.AppendFormat(", ExtSource ({0})", ExtSource);
+            sb.AppendFormat(", SettleCode ({0})", SettleCode);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::RetrievePostbackParameters parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            string[] parsedParameters = new string[3];
+
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT I_PK, PORTAL_ID, C_CUSTOMER, C_ACCOUNT, PAYMENT_TYPE, PAY006_PARENT_REC_ID ")
+                    .Append("FROM POSTBACK_DATA ")
+                    .Append("WHERE C_CUSTOMER = :C_CUSTOMER AND C_ACCOUNT = :C_ACCOUNT ")
+                    .Append("AND C_EXTSOURCE = :C_EXTSOURCE AND SETTLE_CODE = :SETTLE_CODE AND L_PROCESSED = 0 ")
+                    .Append("ORDER BY I_PK DESC");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":C_CUSTOMER";
+                param.OracleType = OracleType.VarChar;
+                param.Value = Customer;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":C_ACCOUNT";
+                param.OracleType = OracleType.VarChar;
+                param.Value = Account;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":C_EXTSOURCE";
+                param.OracleType = OracleType.VarChar;
+                param.Value = ExtSource;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":SETTLE_CODE";
+                param.OracleType = OracleType.VarChar;
+                param.Value = SettleCode;
+                dbParams.Add(param);
+
+                DataTable dt = db.GetDataTable(qSb.ToString(), dbParams);
+                if (dt.Rows.Count > 0)
+                {
+                    parsedParameters[0] = string.Format("{0}", dt.Rows[0]["PORTAL_ID"]);
+                    parsedParameters[1] = dt.Rows[0]["PAYMENT_TYPE"].ToString();
+                    parsedParameters[2] = dt.Rows[0]["PAY006_PARENT_REC_ID"].ToString();
+
+                    foreach (DataRow row in dt.Rows)
+                    {
+                        dbParams = new List<DbParameter>();
+                        param = new OracleParameter();
+                        param.ParameterName = ":I_PK";
+                        param.OracleType = OracleType.Number;
+                        param.Value = int.Parse(row["I_PK"].ToString());
+                        dbParams.Add(param);
+
+                        db.Update("UPDATE POSTBACK_DATA SET L_PROCESSED = 1 WHERE I_PK = :I_PK", dbParams);
+                    }
+                }
+                else
+                {
+                    parsedParameters = null;
+                    DataUtilities.WriteLog("Oracle : RetrievePostbackParameters No data found", TraceEventType.Error, "Error");
+                }
+                dt.Dispose();
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : RetrievePostbackParameters - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return parsedParameters;
+        }
+
         bool IPaymentGatewayDA.InsertPaymentData(int PortalID,
             string Key,
             string ExternalSource,

@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Data.Common;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Advanced.WebService.PaymentGateway.ServiceInterface;
 using Advanced.DataLibrary;
 using Advanced.DataProvider.Db;
 using Advanced.Cryptography;
@@ -480,7 +479,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             return returnStatus;
         }
 
-        private PaymentHistoryItem? BuildUpdatedCCProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
+        internal static PaymentHistoryItem? BuildUpdatedCCProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
             PaymentHistoryItem updatedItem = new PaymentHistoryItem();
             bool doNotSave = true;
             bool updateExisting = false;
@@ -556,7 +555,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             return null;
         }
 
-        private PaymentHistoryItem? BuildUpdatedECProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
+        internal static PaymentHistoryItem? BuildUpdatedECProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
             PaymentHistoryItem updatedItem = new PaymentHistoryItem();
             bool doNotSave = true;
             bool updateExisting = false;
@@ -872,7 +871,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             return list;
         }
 
-        private string MaskECToken(string ecToken, SYS001Info sys001Info) {
+        internal static string MaskECToken(string ecToken, SYS001Info sys001Info) {
             string res = "";
             if (!String.IsNullOrEmpty(ecToken.Trim())) {
                 string newECToken = AESEncryption.Decrypt(ecToken.Trim(), sys001Info.EncKey,

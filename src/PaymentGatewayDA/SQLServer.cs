@@ -367,9 +367,10 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             try {
                 StringBuilder sb = new StringBuilder();
                 sb.Append("SELECT p6.C_CUSTOMER, p6.C_ACCOUNT, p6.C_TYPE, p6.C_CALLCODE, p2.C_THIRDPARTY, p6.C_CONTROLCODE, p6.Y_AMOUNT, p6.C_BROWSERINFO, p6.I_PAY006PK, p3.I_PORTALID, p6.C_EXTREFERENCE, CONVERT(VARCHAR, p6.T_DATETIME, 121) as T_DATETIME ");
-                sb.Append("FROM PAY006 p6 INNER JOIN PAY003 p3 ON p6.I_PAY003FK = p3.I_PAY003PK ");
+                sb.Append("FROM PAY006 p6 INNER JOIN PAY003 p3 ON p6.I_PORTALID = p3.I_PORTALID ");
                 sb.Append("INNER JOIN PAY002 p2 ON p3.I_PAY002FK = p2.I_PAY002PK ");
                 sb.Append("WHERE p3.I_PORTALID = @PortalID AND p6.C_TYPE = @Type AND p6.C_CONTROLCODE = @ControlCode AND p6.C_CALLCODE != @Fee ");
+                sb.Append("AND p6.T_DATETIME BETWEEN @MinDate AND @MaxDate ");
                 sb.Append("ORDER BY I_PAY006PK ");
 
                 List<DbParameter> parms = new List<DbParameter>();
@@ -397,6 +398,18 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 param.ParameterName = "@Fee";
                 param.DbType = System.Data.DbType.String;
                 param.Value = "FEE";
+                parms.Add(param);
+
+                param = new SqlParameter();
+                param.ParameterName = "@MinDate";
+                param.DbType = System.Data.DbType.DateTime;
+                param.Value = MinDate;
+                parms.Add(param);
+
+                param = new SqlParameter();
+                param.ParameterName = "@MaxDate";
+                param.DbType = System.Data.DbType.DateTime;
+                param.Value = MaxDate;
                 parms.Add(param);
 
                 ds = db.GetDataSet(DataUtilities.SQLParse(sb.ToString(), schema), parms);
@@ -442,8 +455,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                         DataTable dt = db.GetDataTable(sb.ToString(), parms);
 
                         if (dt == null || dt.Rows.Count == 0) {     // new entry
-                            InsertCustomerPaymentHistoryItem(newItem);
-                            return true;
+                            return InsertCustomerPaymentHistoryItem(newItem);
                         }
                         else {
                             // new entry for existing customer/account
@@ -851,7 +863,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                                 item.Account = row["ACCOUNT"].ToString();
                                 item.Info = row["INFO"].ToString();
                                 item.CCToken = row["CC_TOKEN"].ToString();
-                                item.ECToken = row["CK_TOKEN"].ToString();
+                                item.ECToken = MaskECToken(row["CK_TOKEN"].ToString(), sys001Info);
 
                                 DataUtilities.WriteLog("SQLServer : item (" + item.ID.ToString() + ")", TraceEventType.Information, "Information");
                                 list.Add(item);
@@ -977,7 +989,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     .Append("SELECT I_PK, PORTAL_ID, C_CUSTOMER, C_ACCOUNT, PAYMENT_TYPE, PAY006_PARENT_REC_ID ")
                     .Append("FROM POSTBACK_DATA ")
                     .Append("WHERE  C_CUSTOMER = @C_CUSTOMER AND C_ACCOUNT = @C_ACCOUNT ")
-                    .Append("AND C_EXTSOURCE=@C_EXTSOURCE AND SETTLE_CODE = @SETTLE_CODE AND L_PROCESSED = 0")
+                    .Append("AND C_EXTSOURCE=@C_EXTSOURCE AND SETTLE_CODE = @SETTLE_CODE AND L_PROCESSED = 0 ")
                     .Append("ORDER BY I_PK DESC");
 
                 SqlParameter param = new SqlParameter();
@@ -1082,7 +1094,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                         sys001Info.Salt, HashAlgorithm.SHA1, sys001Info.Iteration, sys001Info.Vector, KeySize.KeySize256);
 
                     string[] eSegments = decToken.Trim().Split(new char[] { '|' });
-                    ecProfile.AccountNumber = eSegments[2];
+                    ecProfile.AccountNumber = eSegments[1];
                     ecProfile.RoutingNumber = eSegments[3];
                     ecProfile.IsFilled = true;
                 } else {

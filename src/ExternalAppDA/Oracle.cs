@@ -1509,8 +1509,38 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             DataUtilities.WriteLog("Oracle : IExternalAppDA::GetUTL045Counter parameters: <no parameters>",
                 System.Diagnostics.TraceEventType.Information, "Information");
 
-            // Always throws. Callers must not use this method with this provider.
-            throw new Exception("The method or operation is not implemented.");
+            List<System.Data.Common.DbParameter> parms = new List<System.Data.Common.DbParameter>();
+            int counter = 0;
+            try
+            {
+                OracleParameter objParam = null;
+
+                objParam = new OracleParameter();
+                objParam.ParameterName = "counter_code";
+                objParam.DbType = DbType.AnsiString;
+                objParam.Direction = ParameterDirection.Input;
+                objParam.Size = 9;
+                objParam.Value = "UTL045_PK";
+                parms.Add(objParam);
+
+                objParam = new OracleParameter();
+                objParam.ParameterName = "counter_value";
+                objParam.DbType = DbType.Decimal;
+                objParam.Direction = ParameterDirection.Output;
+                objParam.Size = 9;
+                objParam.Value = 0;
+                parms.Add(objParam);
+
+                db.ExecuteStoredProcedure("spGetCounter", parms);
+                counter = System.Convert.ToInt32(parms[1].Value.ToString());
+            }
+            catch (Exception e)
+            {
+                string message = "Oracle : IExternalAppDA::GetUTL045Counter Exception -" + e.ToString();
+                DataUtilities.WriteLog(message, System.Diagnostics.TraceEventType.Error, "Error");
+            }
+
+            return counter;
         }
 
         /// <summary>
@@ -1684,11 +1714,34 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         }
 
         /// <summary>
-        /// Always returns null. Callers must handle a missing DataSet.
+        /// Returns the debit and credit donation trans codes from CON144 whose GLE001 period
+        /// includes today. On error, an empty DataSet is returned.
         /// </summary>
         DataSet IExternalAppDA.GetDonationTransCode()
         {
-            DataSet retSet = null;
+            DataUtilities.WriteLog("Oracle : IExternalAppDA::GetDonationTransCode parameters: <no parameters>",
+                System.Diagnostics.TraceEventType.Information, "Information");
+
+            DataSet retSet = new DataSet();
+            StringBuilder sql = new StringBuilder();
+            try
+            {
+                sql.Append("SELECT C_DEBITTRANSCODE, C_CREDITTRANSCODE ");
+                sql.Append("FROM CISDATA!CON144 ");
+                sql.Append("INNER JOIN CISDATA!GLE001 ON CON144.C_DEBITTRANSCODE = GLE001.C_TRANSCODE ");
+                sql.Append("WHERE SYSDATE BETWEEN D_STARTDATE AND D_ENDDATE ");
+
+                retSet = db.GetDataSet(DataUtilities.SQLParse(sql.ToString(), schema), null);
+            }
+            catch (Exception e)
+            {
+                DataUtilities.WriteLog("GetDonationTransCode Exception: " + e.Message.ToString(), System.Diagnostics.TraceEventType.Error,
+                    "Error");
+            }
+            finally
+            {
+                sql = null;
+            }
 
             return retSet;
         }
@@ -2385,34 +2438,34 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 StringBuilder sql = new StringBuilder();
                 sql.Append("SELECT Y_AMOUNT ");
                 sql.Append("FROM CISDATA!UTL045 ");
-                sql.Append("WHERE C_CUSTOMER = @customerNum AND C_ACCOUNT = @accountNum ");
-                sql.Append("AND C_TRANSCODE = @transCode ");
-                sql.Append("AND Y_AMOUNT = @amount ");
+                sql.Append("WHERE C_CUSTOMER = :customerNum AND C_ACCOUNT = :accountNum ");
+                sql.Append("AND C_TRANSCODE = :transCode ");
+                sql.Append("AND Y_AMOUNT = :amount ");
 
                 List<System.Data.Common.DbParameter> sqlParms = new List<System.Data.Common.DbParameter>();
 
                 OracleParameter pmXtrn = null;
 
                 pmXtrn = new OracleParameter();
-                pmXtrn.ParameterName = "@customerNum";
+                pmXtrn.ParameterName = ":customerNum";
                 pmXtrn.DbType = DbType.String;
                 pmXtrn.Value = CustomerNumber;
                 sqlParms.Add(pmXtrn);
 
                 pmXtrn = new OracleParameter();
-                pmXtrn.ParameterName = "@accountNum";
+                pmXtrn.ParameterName = ":accountNum";
                 pmXtrn.DbType = DbType.String;
                 pmXtrn.Value = AccountNumber;
                 sqlParms.Add(pmXtrn);
 
                 pmXtrn = new OracleParameter();
-                pmXtrn.ParameterName = "@transCode";
+                pmXtrn.ParameterName = ":transCode";
                 pmXtrn.DbType = DbType.String;
                 pmXtrn.Value = TransCode;
                 sqlParms.Add(pmXtrn);
 
                 pmXtrn = new OracleParameter();
-                pmXtrn.ParameterName = "@amount";
+                pmXtrn.ParameterName = ":amount";
                 pmXtrn.DbType = DbType.Double;
 
                 // Compared against the stored negative value, as in the private check.
@@ -2422,11 +2475,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
                 if (extReference.Trim() != "")
                 {
-                    sql.Append("AND C_EXTREFERENCE = @extReference ");
+                    sql.Append("AND C_EXTREFERENCE = :extReference ");
 
 
                     pmXtrn = new OracleParameter();
-                    pmXtrn.ParameterName = "@extReference";
+                    pmXtrn.ParameterName = ":extReference";
                     pmXtrn.DbType = DbType.String;
                     pmXtrn.Value = extReference;
                     sqlParms.Add(pmXtrn);
@@ -2434,19 +2487,19 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 else
                 {
                     sql.Append("AND C_EXTREFERENCE IS NULL ");
-                    sql.Append("AND T_TRANSDT BETWEEN @MinDate AND @MaxDate ");
+                    sql.Append("AND T_TRANSDT BETWEEN :MinDate AND :MaxDate ");
 
                     DateTime MinDate = DateTime.Now.AddMinutes(-10);
                     DateTime MaxDate = DateTime.Now.AddMinutes(5);
 
                     pmXtrn = new OracleParameter();
-                    pmXtrn.ParameterName = "@MinDate";
+                    pmXtrn.ParameterName = ":MinDate";
                     pmXtrn.DbType = DbType.DateTime;
                     pmXtrn.Value = MinDate;
                     sqlParms.Add(pmXtrn);
 
                     pmXtrn = new OracleParameter();
-                    pmXtrn.ParameterName = "@MaxDate";
+                    pmXtrn.ParameterName = ":MaxDate";
                     pmXtrn.DbType = DbType.DateTime;
                     pmXtrn.Value = MaxDate;
                     sqlParms.Add(pmXtrn);
@@ -2563,7 +2616,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 sql.Append("SELECT * FROM ");
                 sql.Append("(SELECT Y_CONVFEE ");
                 sql.Append("FROM CISDATA!CON246 ");
-                sql.Append("WHERE C_PAYMENTORIGIN LIKE '%' + :Origin + '%' ");
+                sql.Append("WHERE C_PAYMENTORIGIN LIKE '%' || :Origin || '%' ");
                 sql.Append("ORDER BY I_CON246PK) A ");
                 sql.Append("WHERE ROWNUM <= 1 ");
 
@@ -2617,7 +2670,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 sql.Append("SELECT * FROM ");
                 sql.Append("(SELECT C_TRANSCODE ");
                 sql.Append("FROM CISDATA!CON246 ");
-                sql.Append("WHERE C_PAYMENTORIGIN LIKE '%' + :Origin + '%' ");
+                sql.Append("WHERE C_PAYMENTORIGIN LIKE '%' || :Origin || '%' ");
                 sql.Append("ORDER BY I_CON246PK) A ");
                 sql.Append("WHERE ROWNUM <= 1 ");
 

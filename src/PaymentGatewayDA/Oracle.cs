@@ -6,15 +6,15 @@ using System.Data.Common;
 using System.Data.OracleClient;
 using System.Diagnostics;
 using System.Text;
+using Advanced.Cryptography;
 using Advanced.DataProvider.Db;
 using CISEncrypt;
 
 namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
 {
     /// <summary>
-    /// Oracle implementation of IPaymentGatewayDA. Only CreateLogEntry, GetCSIOrganizationID and
-    /// GetResponseCodes touch the database. The other members log their arguments or a "not
-    /// implemented" error, then return an empty DataSet, false, null or an empty string.
+    /// Oracle implementation of IPaymentGatewayDA, on the PA manager database; the split-payment
+    /// data members (InsertPaymentData, GetPaymentData, ClearPaymentData) use the queue database.
     /// </summary>
     public class Oracle : IPaymentGatewayDA
     {
@@ -40,11 +40,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("connectionString ({0})", DataUtilities.Abbreviate(connectionString));
             sb.AppendFormat(", schema ({0})", DataUtilities.Abbreviate(schema));            
-            // The Db helper serves GetCSIOrganizationID, ExistInPAY006 and GetResponseCodes.
-            // CreateLogEntry does not use it; it opens its own connection.
+            // The Db helper serves the PA manager queries. CreateLogEntry does not use it; it opens
+            // its own connection.
             db = new Db("System.Data.OracleClient", connectionString);
-            // Only ExistInPAY006 passes the schema to DataUtilities.SQLParse. The other queries
-            // are sent as written.
+            // ExistInPAY006 and the PAY006 reports pass the schema to DataUtilities.SQLParse. The
+            // other queries are sent as written.
             this.schema = schema;
         }
 
@@ -357,9 +357,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                     // still accepted.
                     sb2.Append("AND C_EXTREFERENCE IS NULL ");
                     
-                    sb2.Append("AND T_TRANSDT BETWEEN :MinDate AND :MaxDate ");
+                    sb2.Append("AND T_DATETIME BETWEEN :MinDate AND :MaxDate ");
                     // The window runs from 10 minutes before to 5 minutes after the web server's
-                    // clock. At 12:00 it is 11:50 to 12:05, matched against T_TRANSDT. Any clock
+                    // clock. At 12:00 it is 11:50 to 12:05, matched against T_DATETIME. Any clock
                     // skew between the web server and the database shifts this window.
                     DateTime mindt = DateTime.Now.AddMinutes(-10);//10 minutes back
                     DateTime maxdt = DateTime.Now.AddMinutes(5);//5 minutes ahead
@@ -485,38 +485,408 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             sb.AppendFormat(", MaxDate ({0})", MaxDate);
             DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPAY006Recs parameters: " + sb.ToString(), TraceEventType.Information, "Information");
 
-            // Always returns an empty DataSet with no tables, whatever the date range.
-            return new DataSet();
+            DataSet ds = new DataSet();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT p6.C_CUSTOMER, p6.C_ACCOUNT, p6.C_TYPE, p6.C_CALLCODE, p2.C_THIRDPARTY, p6.C_CONTROLCODE, p6.Y_AMOUNT, p6.C_BROWSERINFO, p6.I_PAY006PK, p3.I_PORTALID, p6.C_EXTREFERENCE, TO_CHAR(p6.T_DATETIME, 'YYYY-MM-DD HH24:MI:SS') AS T_DATETIME ")
+                    .Append("FROM PAY006 p6 INNER JOIN PAY003 p3 ON p6.I_PORTALID = p3.I_PORTALID ")
+                    .Append("INNER JOIN PAY002 p2 ON p3.I_PAY002FK = p2.I_PAY002PK ")
+                    .Append("WHERE p3.I_PORTALID = :PortalID AND p6.C_TYPE = :Type AND p6.C_CONTROLCODE = :ControlCode AND p6.C_CALLCODE != :Fee ")
+                    .Append("AND p6.T_DATETIME BETWEEN :MinDate AND :MaxDate ")
+                    .Append("ORDER BY I_PAY006PK");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":PortalID";
+                param.OracleType = OracleType.Number;
+                param.Value = PortalID;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":Type";
+                param.OracleType = OracleType.VarChar;
+                param.Value = "A";
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":ControlCode";
+                param.OracleType = OracleType.VarChar;
+                param.Value = "0";
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":Fee";
+                param.OracleType = OracleType.VarChar;
+                param.Value = "FEE";
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":MinDate";
+                param.OracleType = OracleType.DateTime;
+                param.Value = MinDate;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":MaxDate";
+                param.OracleType = OracleType.DateTime;
+                param.Value = MaxDate;
+                dbParams.Add(param);
+
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPAY006Recs - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ds;
         }
 
+        /// <summary>
+        /// Stores a payment method for a customer and account, or updates the matching stored one
+        /// (same card class and type, or same e-check type, last name and routing number) when the
+        /// new one runs later; the matching steps are those of SQLServer.
+        /// </summary>
         bool IPaymentGatewayDA.AddCustomerPaymentHistoryItem(int PortalID, string Key, PaymentHistoryItem item, string EncKey, int iteration, string salt, string vector)
         {
-            string strMsg = "AddCustomerPaymentHistoryItem (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            return false;            
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", Customer ({0})", item.Customer);
+            sb.AppendFormat(", Account ({0})", item.Account);
+            sb.AppendFormat(", CCToken ({0})", DataUtilities.Abbreviate(item.CCToken));
+            sb.AppendFormat(", ECToken ({0})", DataUtilities.Abbreviate(item.ECToken));
+            sb.AppendFormat(", Info ({0})", item.Info);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::AddCustomerPaymentHistoryItem parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            bool status = false;
+            try
+            {
+                if (DataUtilities.IsValidKey(PortalID, Key))
+                {
+                    List<DbParameter> dbParams = new List<DbParameter>();
+                    StringBuilder qSb = new StringBuilder()
+                        .Append("SELECT ID, CUSTOMER, ACCOUNT, INFO, CC_TOKEN, CK_TOKEN FROM PAYMENT_HISTORY ")
+                        .Append("WHERE CUSTOMER = :customer AND ACCOUNT = :account");
+
+                    OracleParameter param = new OracleParameter();
+                    param.ParameterName = ":customer";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = item.Customer;
+                    dbParams.Add(param);
+
+                    param = new OracleParameter();
+                    param.ParameterName = ":account";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = item.Account;
+                    dbParams.Add(param);
+
+                    DataTable dt = db.GetDataTable(qSb.ToString(), dbParams);
+                    if (dt.Rows.Count == 0)
+                    {
+                        status = InsertCustomerPaymentHistoryItem(item);
+                    }
+                    else
+                    {
+                        bool doNothing = false;
+                        PaymentHistoryItem? updated = String.IsNullOrEmpty(item.ECToken)
+                            ? SQLServer.BuildUpdatedCCProfile(item, dt, EncKey, iteration, salt, vector, ref doNothing)
+                            : SQLServer.BuildUpdatedECProfile(item, dt, EncKey, iteration, salt, vector, ref doNothing);
+
+                        if (doNothing)
+                            status = true;
+                        else if (updated.HasValue)
+                            status = UpdateCustomerPaymentHistoryItem(updated.Value);
+                        else
+                            status = InsertCustomerPaymentHistoryItem(item);
+                    }
+                    dt.Dispose();
+                }
+                else
+                {
+                    DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::AddCustomerPaymentHistoryItem - Error: Invalid Key", TraceEventType.Error, "Error");
+                }
+            }
+            catch (Exception err)
+            {
+                status = false;
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::AddCustomerPaymentHistoryItem - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return status;
         }
 
+        private bool InsertCustomerPaymentHistoryItem(PaymentHistoryItem item)
+        {
+            List<DbParameter> dbParams = new List<DbParameter>();
+            StringBuilder qSb = new StringBuilder()
+                .Append("INSERT INTO PAYMENT_HISTORY ")
+                .Append("(CUSTOMER, ACCOUNT, INFO, CC_TOKEN, CK_TOKEN) ")
+                .Append("VALUES ")
+                .Append("(:customer, :account, :info, :cc_token, :ck_token)");
+
+            OracleParameter param = new OracleParameter();
+            param.ParameterName = ":customer";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.Customer;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":account";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.Account;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":info";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.Info;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":cc_token";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.CCToken;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":ck_token";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.ECToken;
+            dbParams.Add(param);
+
+            bool success = true;
+            try
+            {
+                db.Insert(qSb.ToString(), dbParams);
+            }
+            catch (Exception err)
+            {
+                success = false;
+                DataUtilities.WriteLog("Oracle : InsertCustomerPaymentHistoryItem - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return success;
+        }
+
+        private bool UpdateCustomerPaymentHistoryItem(PaymentHistoryItem item)
+        {
+            List<DbParameter> dbParams = new List<DbParameter>();
+            StringBuilder qSb = new StringBuilder()
+                .Append("UPDATE PAYMENT_HISTORY ")
+                .Append("SET INFO = :info, CC_TOKEN = :cc_token, CK_TOKEN = :ck_token ")
+                .Append("WHERE ID = :id");
+
+            OracleParameter param = new OracleParameter();
+            param.ParameterName = ":id";
+            param.OracleType = OracleType.Number;
+            param.Value = item.ID;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":info";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.Info;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":cc_token";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.CCToken;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":ck_token";
+            param.OracleType = OracleType.VarChar;
+            param.Value = item.ECToken;
+            dbParams.Add(param);
+
+            bool success = true;
+            try
+            {
+                db.Update(qSb.ToString(), dbParams);
+            }
+            catch (Exception err)
+            {
+                success = false;
+                DataUtilities.WriteLog("Oracle : UpdateCustomerPaymentHistoryItem - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return success;
+        }
+
+        /// <summary>
+        /// Deletes the stored payment method with the item's ID, customer and account. True only
+        /// when exactly one row went.
+        /// </summary>
         bool IPaymentGatewayDA.DeleteCustomerPaymentHistoryItem(int PortalID, string Key, PaymentHistoryItem item)
         {
-            string strMsg = "DeleteCustomerPaymentHistoryItem (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            return false;            
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", Customer ({0})", item.Customer);
+            sb.AppendFormat(", Account ({0})", item.Account);
+            sb.AppendFormat(", ID ({0})", item.ID);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::DeleteCustomerPaymentHistoryItem parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            bool status = false;
+            try
+            {
+                if (DataUtilities.IsValidKey(PortalID, Key))
+                {
+                    List<DbParameter> dbParams = new List<DbParameter>();
+                    StringBuilder qSb = new StringBuilder()
+                        .Append("DELETE FROM PAYMENT_HISTORY ")
+                        .Append("WHERE (CUSTOMER = :customer AND ACCOUNT = :account AND ID = :myid)");
+
+                    OracleParameter param = new OracleParameter();
+                    param.ParameterName = ":customer";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = item.Customer;
+                    dbParams.Add(param);
+
+                    param = new OracleParameter();
+                    param.ParameterName = ":account";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = item.Account;
+                    dbParams.Add(param);
+
+                    param = new OracleParameter();
+                    param.ParameterName = ":myid";
+                    param.OracleType = OracleType.Number;
+                    param.Value = item.ID;
+                    dbParams.Add(param);
+
+                    if (db.Update(qSb.ToString(), dbParams) == 1)
+                        status = true;
+                }
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::DeleteCustomerPaymentHistoryItem - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return status;
         }
 
+        /// <summary>
+        /// Returns the stored payment methods of a customer and account, each e-check token masked
+        /// by SQLServer.MaskECToken, or null when there are none or the key is invalid.
+        /// </summary>
         List<PaymentHistoryItem> IPaymentGatewayDA.RetrieveCustomerPaymentHistoryItems(int PortalID, string Key, string Customer, string Account, SYS001Info sys001Info)
         {
-            string strMsg = "RetrieveCustomerPaymentHistoryItems (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            // Returns null rather than an empty list, so callers must check for null before
-            // iterating.
-            return null;            
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", Customer ({0})", Customer);
+            sb.AppendFormat(", Account ({0})", Account);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::RetrieveCustomerPaymentHistoryItems parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            List<PaymentHistoryItem> list = null;
+            try
+            {
+                if (DataUtilities.IsValidKey(PortalID, Key))
+                {
+                    List<DbParameter> dbParams = new List<DbParameter>();
+                    StringBuilder qSb = new StringBuilder()
+                        .Append("SELECT ID, CUSTOMER, ACCOUNT, INFO, CC_TOKEN, CK_TOKEN ")
+                        .Append("FROM PAYMENT_HISTORY ")
+                        .Append("WHERE (CUSTOMER = :customer AND ACCOUNT = :account)");
+
+                    OracleParameter param = new OracleParameter();
+                    param.ParameterName = ":customer";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = Customer;
+                    dbParams.Add(param);
+
+                    param = new OracleParameter();
+                    param.ParameterName = ":account";
+                    param.OracleType = OracleType.VarChar;
+                    param.Value = Account;
+                    dbParams.Add(param);
+
+                    DataTable dt = db.GetDataTable(qSb.ToString(), dbParams);
+                    if (dt.Rows.Count > 0)
+                    {
+                        list = new List<PaymentHistoryItem>();
+                        foreach (DataRow row in dt.Rows)
+                        {
+                            PaymentHistoryItem item = new PaymentHistoryItem();
+                            item.ID = long.Parse(row["ID"].ToString());
+                            item.Customer = row["CUSTOMER"].ToString();
+                            item.Account = row["ACCOUNT"].ToString();
+                            item.Info = row["INFO"].ToString();
+                            item.CCToken = row["CC_TOKEN"].ToString();
+                            item.ECToken = SQLServer.MaskECToken(row["CK_TOKEN"].ToString(), sys001Info);
+                            list.Add(item);
+                        }
+                    }
+                    dt.Dispose();
+                }
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::RetrieveCustomerPaymentHistoryItems - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return list;
         }
 
+        /// <summary>
+        /// Returns the stored e-check with the given ID, its bank account and routing number taken
+        /// from the decrypted token |account|lastname|routing|mi|first|suffix|. IsFilled stays
+        /// false when there is no such row.
+        /// </summary>
         ECheckPaymentProfile IPaymentGatewayDA.RetrieveECheckProfile(long ProfileId, SYS001Info sys001Info)
         {
-            // Returns null if ECheckPaymentProfile is a class, or an all-default instance if it is
-            // a struct.
-            return default(ECheckPaymentProfile);
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("ProfileId ({0})", ProfileId);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::RetrieveECheckProfile parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            ECheckPaymentProfile ecProfile = new ECheckPaymentProfile();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT ID, CUSTOMER, ACCOUNT, INFO, CC_TOKEN, CK_TOKEN ")
+                    .Append("FROM PAYMENT_HISTORY ")
+                    .Append("WHERE ID = :ProfileId");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":ProfileId";
+                param.OracleType = OracleType.Number;
+                param.Value = ProfileId;
+                dbParams.Add(param);
+
+                DataTable dt = db.GetDataTable(qSb.ToString(), dbParams);
+                if (dt.Rows.Count > 0)
+                {
+                    DataRow row = dt.Rows[0];
+                    ecProfile.ID = ProfileId;
+                    ecProfile.Customer = row["CUSTOMER"].ToString();
+                    ecProfile.Account = row["ACCOUNT"].ToString();
+
+                    string decToken = AESEncryption.Decrypt(row["CK_TOKEN"].ToString(), sys001Info.EncKey,
+                        sys001Info.Salt, HashAlgorithm.SHA1, sys001Info.Iteration, sys001Info.Vector, KeySize.KeySize256);
+                    // Empty entries are kept, so [0] is the empty text before the first bar.
+                    string[] eSegments = decToken.Trim().Split(new char[] { '|' });
+                    ecProfile.AccountNumber = eSegments[1];
+                    ecProfile.RoutingNumber = eSegments[3];
+                    ecProfile.IsFilled = true;
+                }
+                else
+                {
+                    DataUtilities.WriteLog("Oracle : RetrieveECheckProfile - ECheck profile not found", TraceEventType.Error, "Error");
+                }
+                dt.Dispose();
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::RetrieveECheckProfile - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ecProfile;
         }
 
         DataSet IPaymentGatewayDA.GetPayTransYears(int portalID)
@@ -525,7 +895,30 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             sb.AppendFormat("portalID ({0})", portalID);
             DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPayTransYears parameters: " + sb.ToString(), TraceEventType.Information, "Information");
 
-            return new DataSet();
+            DataSet ds = new DataSet();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT DISTINCT EXTRACT(YEAR FROM T_DATETIME) ")
+                    .Append("FROM PAY006 ")
+                    .Append("WHERE I_PORTALID = :portalID ")
+                    .Append("ORDER BY EXTRACT(YEAR FROM T_DATETIME) DESC");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":portalID";
+                param.OracleType = OracleType.Number;
+                param.Value = portalID;
+                dbParams.Add(param);
+
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPayTransYears - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ds;
         }
 
         DataSet IPaymentGatewayDA.GetApprovalPayByYearMonth(int portalID, int year, int month)
@@ -536,7 +929,47 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             sb.AppendFormat(", month ({0})", month);
             DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetApprovalPayByYearMonth parameters: " + sb.ToString(), TraceEventType.Information, "Information");
 
-            return new DataSet();
+            DataSet ds = new DataSet();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT COUNT(*), C_CUSTOMER, C_ACCOUNT, Y_AMOUNT, ")
+                    .Append("TO_DATE(TO_CHAR(T_DATETIME, 'YYYYMMDD'), 'YYYYMMDD') AS T_DATETIME, MAX(I_PAY006PK) ")
+                    .Append("FROM PAY006 ")
+                    .Append("WHERE C_TYPE = 'A' AND C_CALLCODE <> 'FEE' AND C_CONTROLCODE IN ('0', '-12') ")
+                    .Append("AND I_PORTALID = :portalID ")
+                    .Append("AND EXTRACT(YEAR FROM T_DATETIME) = :year ")
+                    .Append("AND EXTRACT(MONTH FROM T_DATETIME) = :month ")
+                    .Append("GROUP BY C_CUSTOMER, C_ACCOUNT, Y_AMOUNT, T_DATETIME ")
+                    .Append("ORDER BY T_DATETIME, C_CUSTOMER, C_ACCOUNT, Y_AMOUNT");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":portalID";
+                param.OracleType = OracleType.Number;
+                param.Value = portalID;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":year";
+                param.OracleType = OracleType.Number;
+                param.Value = year;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":month";
+                param.OracleType = OracleType.Number;
+                param.Value = month;
+                dbParams.Add(param);
+
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetApprovalPayByYearMonth - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ds;
         }
 
         DataSet IPaymentGatewayDA.GetApprovalPayByCustAcct(int portalID, string customer, string account, double amount, DateTime dateTime)
@@ -549,7 +982,59 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             sb.AppendFormat(", dateTime ({0})", dateTime);
             DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetApprovalPayByCustAcct parameters: " + sb.ToString(), TraceEventType.Information, "Information");
 
-            return new DataSet();
+            DataSet ds = new DataSet();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT C_CUSTOMER, C_ACCOUNT, Y_AMOUNT, C_CONTROLCODE, T_DATETIME, I_PAY006PK ")
+                    .Append("FROM PAY006 ")
+                    .Append("WHERE C_TYPE = 'A' AND C_CALLCODE <> 'FEE' AND C_CONTROLCODE IN ('0', '-12') ")
+                    .Append("AND I_PORTALID = :portalID ")
+                    .Append("AND C_CUSTOMER = :customer ")
+                    .Append("AND C_ACCOUNT = :account ")
+                    .Append("AND Y_AMOUNT = :amount ")
+                    .Append("AND TO_DATE(TO_CHAR(T_DATETIME, 'YYYYMMDD'), 'YYYYMMDD') = :dateTime ")
+                    .Append("ORDER BY T_DATETIME");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":portalID";
+                param.OracleType = OracleType.Number;
+                param.Value = portalID;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":customer";
+                param.OracleType = OracleType.VarChar;
+                param.Value = customer;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":account";
+                param.OracleType = OracleType.VarChar;
+                param.Value = account;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":amount";
+                param.OracleType = OracleType.Number;
+                param.Value = amount;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":dateTime";
+                param.OracleType = OracleType.DateTime;
+                param.Value = dateTime;
+                dbParams.Add(param);
+
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetApprovalPayByCustAcct - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ds;
         }
 
         DataSet IPaymentGatewayDA.GetPaymentByPK(long pk)
@@ -558,12 +1043,97 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             sb.AppendFormat("pk ({0})", pk);
             DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPaymentByPK parameters: " + sb.ToString(), TraceEventType.Information, "Information");
 
-            return new DataSet();
+            DataSet ds = new DataSet();
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT C_CUSTOMER, C_ACCOUNT, T_DATETIME, Y_AMOUNT, I_PORTALID ")
+                    .Append("FROM PAY006 ")
+                    .Append("WHERE I_PAY006PK = :pk");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":pk";
+                param.OracleType = OracleType.Number;
+                param.Value = pk;
+                dbParams.Add(param);
+
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPaymentByPK - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return ds;
         }
 
+        /// <summary>
+        /// Returns the PAY004 description of a response code for the third party and portal, or an
+        /// empty string when there is none.
+        /// </summary>
         string IPaymentGatewayDA.GetResponseDesc(string thirdParty, int portalID, string locale, string responseCode)
         {
-            string desc = "";            
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("thirdParty ({0})", thirdParty);
+            sb.AppendFormat(", portalID ({0})", portalID);
+            sb.AppendFormat(", locale ({0})", locale);
+            sb.AppendFormat(", responseCode ({0})", responseCode);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetResponseDesc parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            string desc = "";
+            DataTable dt = null;
+            try
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                StringBuilder qSb = new StringBuilder()
+                    .Append("SELECT p4.C_DESCRIPTION ")
+                    .Append("FROM PAY004 p4 ")
+                    .Append("INNER JOIN PAY002 p2 ON p4.I_PAY002FK = p2.I_PAY002PK ")
+                    .Append("INNER JOIN PAY003 p3 ON p4.I_PAY003FK = p3.I_PAY003PK ")
+                    .Append("WHERE p2.C_THIRDPARTY = :thirdParty ")
+                    .Append("AND p3.I_PORTALID = :portalID ")
+                    .Append("AND p4.C_LOCALE = :locale ")
+                    .Append("AND p4.C_RESPONSECODE = :responseCode");
+
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":thirdParty";
+                param.OracleType = OracleType.VarChar;
+                param.Value = thirdParty.ToUpper();
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":portalID";
+                param.OracleType = OracleType.Number;
+                param.Value = portalID;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":locale";
+                param.OracleType = OracleType.VarChar;
+                param.Value = locale.ToUpper();
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":responseCode";
+                param.OracleType = OracleType.VarChar;
+                param.Value = responseCode.ToUpper();
+                dbParams.Add(param);
+
+                dt = db.GetDataTable(qSb.ToString(), dbParams);
+                if (dt.Rows.Count > 0)
+                    desc = dt.Rows[0]["C_DESCRIPTION"].ToString();
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetResponseDesc - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+            finally
+            {
+                if (dt != null)
+                    dt.Dispose();
+            }
+
             return desc;
         }
 
@@ -723,26 +1293,137 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             return parsedParameters;
         }
 
+        /// <summary>
+        /// Stores the split of a payment (customer, account, amount per item) under the transaction
+        /// id and source. When one insert fails, the rows already stored are cleared again.
+        /// </summary>
         bool IPaymentGatewayDA.InsertPaymentData(int PortalID,
             string Key,
             string ExternalSource,
             double UniqueID,
             List<CustomerAccountPayment> items)
         {
-            string strMsg = "InsertPaymentData (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            return false;            
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", ExternalSource ({0})", ExternalSource);
+            sb.AppendFormat(", UniqueID ({0})", UniqueID);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::InsertPaymentData parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            Db dbQueue = GetQueueDb();
+            StringBuilder qSb = new StringBuilder()
+                .Append("INSERT INTO CUSTOMERACCOUNTAMOUNT ")
+                .Append("(I_TRANSACTIONID, C_SOURCE, C_CUSTOMER, C_ACCOUNT, N_AMOUNT) ")
+                .Append("VALUES ")
+                .Append("(:transactionId, :source, :customer, :account, :amount)");
+
+            bool success = true;
+            int inserted = 0;
+            foreach (CustomerAccountPayment item in items)
+            {
+                List<DbParameter> dbParams = new List<DbParameter>();
+                OracleParameter param = new OracleParameter();
+                param.ParameterName = ":transactionId";
+                param.OracleType = OracleType.Number;
+                param.Value = UniqueID;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":source";
+                param.OracleType = OracleType.VarChar;
+                param.Value = ExternalSource;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":customer";
+                param.OracleType = OracleType.VarChar;
+                param.Value = item.Customer;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":account";
+                param.OracleType = OracleType.VarChar;
+                param.Value = item.Account;
+                dbParams.Add(param);
+
+                param = new OracleParameter();
+                param.ParameterName = ":amount";
+                param.OracleType = OracleType.Number;
+                param.Value = item.Amount;
+                dbParams.Add(param);
+
+                try
+                {
+                    dbQueue.Insert(qSb.ToString(), dbParams);
+                    inserted++;
+                }
+                catch (Exception err)
+                {
+                    success = false;
+                    DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::InsertPaymentData - Error: " + err.Message, TraceEventType.Error, "Error");
+                    break;
+                }
+            }
+            if (!success && inserted > 0)
+                ClearPaymentData(ExternalSource, UniqueID);
+
+            return success;
         }
 
+        /// <summary>
+        /// Returns the split of a payment stored under the transaction id and source; an empty list
+        /// when there is none or the query fails.
+        /// </summary>
         List<CustomerAccountPayment> IPaymentGatewayDA.GetPaymentData(int PortalID,
             string Key,
             string ExternalSource,
             double UniqueID)
         {
-            string strMsg = "GetPaymentData (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            // Returns null rather than an empty list, like RetrieveCustomerPaymentHistoryItems.
-            return null; 
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", ExternalSource ({0})", ExternalSource);
+            sb.AppendFormat(", UniqueID ({0})", UniqueID);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPaymentData parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            Db dbQueue = GetQueueDb();
+            List<CustomerAccountPayment> list = new List<CustomerAccountPayment>();
+            List<DbParameter> dbParams = new List<DbParameter>();
+            StringBuilder qSb = new StringBuilder()
+                .Append("SELECT I_TRANSACTIONID, C_SOURCE, C_CUSTOMER, C_ACCOUNT, N_AMOUNT FROM CUSTOMERACCOUNTAMOUNT ")
+                .Append("WHERE (I_TRANSACTIONID = :transactionId AND C_SOURCE = :source)");
+
+            OracleParameter param = new OracleParameter();
+            param.ParameterName = ":transactionId";
+            param.OracleType = OracleType.Number;
+            param.Value = UniqueID;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":source";
+            param.OracleType = OracleType.VarChar;
+            param.Value = ExternalSource;
+            dbParams.Add(param);
+
+            try
+            {
+                DataTable dt = dbQueue.GetDataTable(qSb.ToString(), dbParams);
+                foreach (DataRow row in dt.Rows)
+                {
+                    CustomerAccountPayment item = new CustomerAccountPayment();
+                    item.Account = row["C_ACCOUNT"].ToString();
+                    item.Amount = double.Parse(row["N_AMOUNT"].ToString());
+                    item.Customer = row["C_CUSTOMER"].ToString();
+                    list.Add(item);
+                }
+                dt.Dispose();
+            }
+            catch (Exception err)
+            {
+                DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::GetPaymentData - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return list;
         }
 
         bool IPaymentGatewayDA.ClearPaymentData(int PortalID,
@@ -750,9 +1431,64 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             string ExternalSource,
             double UniqueID)
         {
-            string strMsg = "ClearPaymentData (ORACLE) not implemented";
-            DataUtilities.WriteLog(strMsg, TraceEventType.Error, "Error");
-            return false; 
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("PortalID ({0})", PortalID);
+            sb.AppendFormat(", Key ({0})", DataUtilities.Abbreviate(Key));
+            sb.AppendFormat(", ExternalSource ({0})", ExternalSource);
+            sb.AppendFormat(", UniqueID ({0})", UniqueID);
+            DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::ClearPaymentData parameters: " + sb.ToString(), TraceEventType.Information, "Information");
+
+            return ClearPaymentData(ExternalSource, UniqueID);
+        }
+
+        /// <summary>
+        /// Deletes the split of a payment stored under the transaction id and source. True unless
+        /// the delete fails; no row to delete counts as success.
+        /// </summary>
+        private bool ClearPaymentData(string ExternalSource, double UniqueID)
+        {
+            Db dbQueue = GetQueueDb();
+            List<DbParameter> dbParams = new List<DbParameter>();
+            StringBuilder qSb = new StringBuilder()
+                .Append("DELETE FROM CUSTOMERACCOUNTAMOUNT ")
+                .Append("WHERE (I_TRANSACTIONID = :transactionId AND C_SOURCE = :source)");
+
+            OracleParameter param = new OracleParameter();
+            param.ParameterName = ":transactionId";
+            param.OracleType = OracleType.Number;
+            param.Value = UniqueID;
+            dbParams.Add(param);
+
+            param = new OracleParameter();
+            param.ParameterName = ":source";
+            param.OracleType = OracleType.VarChar;
+            param.Value = ExternalSource;
+            dbParams.Add(param);
+
+            bool success = true;
+            try
+            {
+                dbQueue.Update(qSb.ToString(), dbParams);
+            }
+            catch (Exception err)
+            {
+                success = false;
+                DataUtilities.WriteLog("Oracle : ClearPaymentData - Error: " + err.Message, TraceEventType.Error, "Error");
+            }
+
+            return success;
+        }
+
+        /// <summary>
+        /// The queue database, from the "AdvancedQueueConnectString" app setting less its OLE DB
+        /// Provider key. A missing setting throws to the caller.
+        /// </summary>
+        private Db GetQueueDb()
+        {
+            string connStr = ConfigurationManager.AppSettings["AdvancedQueueConnectString"].ToString();
+            if (connStr.LastIndexOf("Provider=") > 0)
+                connStr = connStr.Substring(0, connStr.LastIndexOf("Provider="));
+            return new Db("System.Data.OracleClient", connStr);
         }
 
         #endregion

@@ -19,6 +19,8 @@ namespace System.Data.OracleClient
     {
         public OracleCommand() : this(null) { }
         public OracleCommand(string commandText) : base(':', commandText) { }
+        // Oracle stores an empty string as NULL.
+        protected override object Bind(object value) => "".Equals(value) ? null : value;
         protected override DbParameter CreateDbParameter() => new OracleParameter();
     }
 

@@ -3,8 +3,8 @@
 // on to the stand-in PostgreSQL server (stubs/postgres) through Npgsql. The SQL is translated here, in
 // one place, and only as far as the library's own SQL needs: ?, @name and :name markers to positional
 // ones, SELECT TOP n and WHERE ROWNUM <= n to LIMIT n, SYSDATE, seq.NEXTVAL, CONVERT(type, x, style),
-// and a stored-procedure call that fills the caller's Output parameters. Values go as untyped text, so
-// the server takes them as the column or argument they meet needs.
+// TO_DATE, and a stored-procedure call that fills the caller's Output parameters. Values go as untyped
+// text, so the server takes them as the column or argument they meet needs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -102,6 +102,9 @@ namespace PostgresStandIn
 
         protected NpgsqlDataReader Execute(CommandBehavior behavior) => Translate().ExecuteReader(behavior);
 
+        /// <summary>The value a parameter sends, as this provider's server would take it.</summary>
+        protected virtual object Bind(object value) => value;
+
         // A procedure's Output parameters come back as the one row that CALL returns, in order.
         private void Call(NpgsqlCommand command)
         {
@@ -122,7 +125,7 @@ namespace PostgresStandIn
                 : PgSql.Translate(CommandText, marker, parameters, bound);
             NpgsqlCommand command = new NpgsqlCommand(sql, ((PgConnection)Connection).Inner);
             foreach (DbParameter parameter in bound)
-                command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = PgSql.Text(parameter.Value) });
+                command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = PgSql.Text(Bind(parameter.Value)) });
             return command;
         }
     }
@@ -246,20 +249,15 @@ namespace PostgresStandIn
                     + " LIMIT " + top.Groups[1].Value + sql.Substring(end);
             }
 
-            // The last CONVERT holds no other, so converting from the back handles nested ones.
-            MatchCollection converts;
-            while ((converts = Regex.Matches(sql, @"\bCONVERT\s*\(", RegexOptions.IgnoreCase)).Count > 0)
+            sql = RewriteCalls(sql, "CONVERT", arguments =>
             {
-                Match convert = converts[converts.Count - 1];
-                int open = convert.Index + convert.Length;
-                int close = ScopeEnd(sql, open);
-                string[] arguments = SplitArguments(sql.Substring(open, close - open));
                 string format = Styles[arguments[2].Trim()];
-                string call = arguments[0].Trim().StartsWith("VARCHAR", StringComparison.OrdinalIgnoreCase)
+                return arguments[0].Trim().StartsWith("VARCHAR", StringComparison.OrdinalIgnoreCase)
                     ? "to_char(" + arguments[1] + ", '" + format + "')"
                     : "to_timestamp(" + arguments[1] + ", '" + format + "')::timestamp";
-                sql = sql.Substring(0, convert.Index) + call + sql.Substring(close + 1);
-            }
+            });
+            // Oracle's DATE keeps the time of day.
+            sql = RewriteCalls(sql, "TO_DATE", arguments => "to_timestamp(" + arguments[0] + ", " + arguments[1] + ")::timestamp");
             return sql;
         }
 
@@ -280,6 +278,20 @@ namespace PostgresStandIn
                 default:
                     return value.ToString();
             }
+        }
+
+        // The last call of a function holds no other, so rewriting from the back handles nested ones.
+        private static string RewriteCalls(string sql, string function, Func<string[], string> rewrite)
+        {
+            MatchCollection calls;
+            while ((calls = Regex.Matches(sql, @"\b" + function + @"\s*\(", RegexOptions.IgnoreCase)).Count > 0)
+            {
+                Match call = calls[calls.Count - 1];
+                int open = call.Index + call.Length;
+                int close = ScopeEnd(sql, open);
+                sql = sql.Substring(0, call.Index) + rewrite(SplitArguments(sql.Substring(open, close - open))) + sql.Substring(close + 1);
+            }
+            return sql;
         }
 
         private static string BindMarkers(string sql, char marker, IList parameters, List<DbParameter> bound)

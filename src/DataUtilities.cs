@@ -204,10 +204,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                 // NULL portal ID and act as the generic code for the card type. The OR lets both
                 // the portal's own row and the generic row through.
                 sb.Append("WHERE  p5.C_CARDTYPE=? AND (p3.I_PORTALID=? OR p3.I_PORTALID IS NULL) ");
-                // Sorting descending on portal ID is meant to put the portal-specific row ahead of
-                // the generic NULL row, and only row 0 is read. On SQL Server, NULL sorts lowest,
-                // so a descending sort puts it last.
-                sb.Append("ORDER BY p3.I_PORTALID DESC ");
+                // Sorting on whether the portal ID is NULL puts the portal-specific row ahead of
+                // the generic NULL row on every back end, and only row 0 is read.
+                sb.Append("ORDER BY CASE WHEN p3.I_PORTALID IS NULL THEN 1 ELSE 0 END ");
 
                 OleDbParameter cParm = new OleDbParameter();
                 cParm.ParameterName = "CardType";
@@ -296,7 +295,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                 // This method differs from GetPaymentCode only in this extra filter. A generic row
                 // must also carry the same external source to be chosen.
                 sb.Append("AND p5.C_EXTERNALSOURCE=? ");
-                sb.Append("ORDER BY p3.I_PORTALID DESC ");
+                sb.Append("ORDER BY CASE WHEN p3.I_PORTALID IS NULL THEN 1 ELSE 0 END ");
 
                 OleDbParameter cParm = new OleDbParameter();
                 cParm.ParameterName = "CardType";
@@ -555,7 +554,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             try
             {
                 StringBuilder sb = new StringBuilder();
-                sb.Append("SELECT C_CUSTOMER, C_ACCOUNT, T_DATETIME, C_CALLCODE, C_THIRDPARTY, Y_AMOUNT, I_PAY006PK, PortalID ");
+                sb.Append("SELECT C_CUSTOMER, C_ACCOUNT, T_DATETIME, C_CALLCODE, C_THIRDPARTY, Y_AMOUNT, I_PAY006PK, I_PORTALID ");
                 sb.Append("FROM PAY006 ");
                 // This finds settlement ('S') rows that have no parent themselves and that no
                 // approval ('A') row names as its parent. In other words, authorizations that

@@ -909,7 +909,29 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         {
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetUTL045Counter parameters: <no parameters>", TraceEventType.Information, "Information");
 
-            throw new Exception("The method or operation is not implemented.");
+            List<DbParameter> parameters = new List<DbParameter>();
+            SqlParameter param = null;
+
+            param = new SqlParameter();
+            param.ParameterName = "@counter_code";
+            param.DbType = System.Data.DbType.String;
+            param.Direction = System.Data.ParameterDirection.Input;
+            param.Size = 9;
+            param.Value = "UTL045_PK";
+            parameters.Add(param);
+
+            param = new SqlParameter();
+            param.ParameterName = "@counter_value";
+            param.DbType = System.Data.DbType.Decimal;
+            param.Direction = System.Data.ParameterDirection.Output;
+            param.Size = 9;
+            param.Precision = 15;
+            param.Value = 0;
+            parameters.Add(param);
+
+            db.ExecuteStoredProcedure("spGetCounter", parameters);
+
+            return Convert.ToInt32(param.Value);
         }
 
         string IExternalAppDA.InsertUTL045_2(int PortalID, string Key, string CustomerNumber, string AccountNumber, string TransCode, double Amount, string ExtReference, string Token, string ExtSource, int PaymentGatwayID, DateTime PaymentDate, bool isExtraPayAddedInBill, bool isExtraPayNoBill)

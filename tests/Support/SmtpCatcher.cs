@@ -30,37 +30,44 @@ namespace DataProvider.Tests.Support
             {
                 while (true)
                 {
-                    using (TcpClient client = await listener.AcceptTcpClientAsync())
-                    using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
-                    using (StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
-                    {
-                        writer.WriteLine("220 localhost ready");
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
-                        {
-                            string verb = line.Split(' ')[0].ToUpperInvariant();
-                            if (verb == "DATA")
-                            {
-                                writer.WriteLine("354 go on");
-                                while ((line = reader.ReadLine()) != null && line != ".")
-                                    lock (mails) mails.AppendLine(line);
-                                writer.WriteLine("250 taken");
-                            }
-                            else if (verb == "QUIT")
-                            {
-                                writer.WriteLine("221 bye");
-                                break;
-                            }
-                            else
-                            {
-                                writer.WriteLine("250 ok");
-                            }
-                        }
-                    }
+                    TcpClient client = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(() => Talk(client));
                 }
             }
             catch (ObjectDisposedException) { }
             catch (SocketException) { }
+        }
+
+        // Each client on its own: a sender may keep its connection open.
+        private void Talk(TcpClient client)
+        {
+            using (client)
+            using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+            using (StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                writer.WriteLine("220 localhost ready");
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string verb = line.Split(' ')[0].ToUpperInvariant();
+                    if (verb == "DATA")
+                    {
+                        writer.WriteLine("354 go on");
+                        while ((line = reader.ReadLine()) != null && line != ".")
+                            lock (mails) mails.AppendLine(line);
+                        writer.WriteLine("250 taken");
+                    }
+                    else if (verb == "QUIT")
+                    {
+                        writer.WriteLine("221 bye");
+                        break;
+                    }
+                    else
+                    {
+                        writer.WriteLine("250 ok");
+                    }
+                }
+            }
         }
 
         public void Dispose() => listener.Stop();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Advanced.WebService.PaymentGateway.DataProvider;
 using Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA;
 using DataProvider.Tests.Support;
@@ -33,8 +34,8 @@ namespace DataProvider.Tests
             fixture.SetCis("3", "SQLSERVER");
         }
 
-        private string Post(string customer, double amount, string extRef, string extSource = "WEB") =>
-            DataUtilities.InsertUTL045_External(PortalFixture.PortalId, fixture.Key, customer, "A1", "PAY", amount, extRef, "tok", extSource, 1, PaidAt);
+        private string Post(string customer, double amount, string extRef, string extSource = "WEB", DateTime? paidAt = null) =>
+            DataUtilities.InsertUTL045_External(PortalFixture.PortalId, fixture.Key, customer, "A1", "PAY", amount, extRef, "tok", extSource, 1, paidAt ?? PaidAt);
 
         private static DataRow One(DataTable table)
         {
@@ -53,6 +54,11 @@ namespace DataProvider.Tests
 
             DataRow row = One(Utl045());
             Assert.Equal(41L, row["i_utl045pk"]);
+
+            // With no reference, a payment of a few minutes ago with the same values is the same payment.
+            Assert.Equal("", Post("C2", 19.99, "", paidAt: DateTime.Now));
+            Assert.Equal("", Post("C2", 19.99, "", paidAt: DateTime.Now));
+            Assert.Equal(2, Utl045().Rows.Count);
             Assert.Equal(-25.5m, row["y_amount"]);
             Assert.Equal(new object[] { "C1", "A1", "PAY", "R1", "tok", "WEB", 1, false, PaidAt },
                 new[] { row["c_customer"], row["c_account"], row["c_transcode"], row["c_extreference"], row["m_token"], row["c_extsource"], row["i_paymentgatewayid"], row["l_processed"], row["t_transdt"] });
@@ -78,6 +84,7 @@ namespace DataProvider.Tests
         [Fact]
         public void SplitPaymentInsertsOneRowPerQueuedAmountAndClearsTheQueue()
         {
+            ConfigurationManager.AppSettings["isPaymentAction"] = "true";
             IPaymentGatewayDA gateway = new GatewaySqlServer(fixture.PaManager, "dbo");
             Assert.True(gateway.InsertPaymentData(PortalFixture.PortalId, fixture.Key, "WEB", 77, new List<CustomerAccountPayment>
             {
@@ -94,6 +101,9 @@ namespace DataProvider.Tests
             Assert.Equal(new object[] { "S1", "SA1", -10m, "S2", "SA2", -15m },
                 new[] { rows.Rows[0]["c_customer"], rows.Rows[0]["c_account"], rows.Rows[0]["y_amount"], rows.Rows[1]["c_customer"], rows.Rows[1]["c_account"], rows.Rows[1]["y_amount"] });
             Assert.Equal(2, rows.Rows.Count);
+            DataTable actions = StandIn.Query(fixture.Cis, "SELECT * FROM UTL005 ORDER BY 1");
+            Assert.Equal(new object[] { "S1", "SA1", "PAY", 10m, "S2", "SA2", "PAY", 15m }, actions.Rows[0].ItemArray.Concat(actions.Rows[1].ItemArray));
+            Assert.Equal(2, actions.Rows.Count);
             Assert.Equal(0, StandIn.Query(fixture.Queue, "SELECT * FROM CUSTOMERACCOUNTAMOUNT").Rows.Count);
         }
 

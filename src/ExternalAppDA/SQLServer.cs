@@ -507,7 +507,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 if (isAddedIntoUTL045)
                                 {
                                     if (ConfigurationManager.AppSettings["isPaymentAction"] != null && ConfigurationManager.AppSettings["isPaymentAction"].ToUpper() == "TRUE")
-                                        this.PaymentAction(PortalID, Key, CustomerNumber, AccountNumber, TransCode, Amount);
+                                        this.PaymentAction(PortalID, Key, payData.Customer, payData.Account, TransCode, sumAmount);
                                 }
 
 
@@ -1868,7 +1868,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 else
                 {
                     // PBI 11823
-                    query.Append("AND C_EXTREFERENCE IS NULL ");
+                    query.Append("AND (C_EXTREFERENCE IS NULL OR C_EXTREFERENCE = '') ");
 
                     // Compares date and time: 10 minutes before and 5 minutes after now
                     query.Append("AND T_TRANSDT BETWEEN @MinDate AND @MaxDate ");
@@ -2297,7 +2297,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 else
                 {
-                    query.Append("AND C_EXTREFERENCE IS NULL ");
+                    query.Append("AND (C_EXTREFERENCE IS NULL OR C_EXTREFERENCE = '') ");
                     query.Append("AND T_TRANSDT BETWEEN @MinDate AND @MaxDate "); // P12022 SP1 CRM 20728: Compares time and date. Verifies 10 min before and 5 min after of the EPAY container machine
 
                     DateTime minDT = DateTime.Now.AddMinutes(-10);

@@ -40,6 +40,7 @@ namespace DataProvider.Tests
             StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT) VALUES (7, 'C-LOG', 'A-LOG', 'A', $1, -30)",
                 DateTime.Now.AddMinutes(-1));
             Assert.Equal(-1, da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 30, 0, "", "WEB"));
+            Assert.Equal(-1, da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 30, 0, null, "WEB"));
             Assert.Equal(2L, StandIn.Query(fixture.PaManager, "SELECT count(*) AS n FROM pay006 WHERE c_customer = 'C-LOG'").Rows[0]["n"]);
         }
 

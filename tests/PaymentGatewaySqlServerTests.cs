@@ -37,12 +37,18 @@ namespace DataProvider.Tests
             new PaymentHistoryItem { Customer = "C11", Account = "A11", Info = info, CCToken = ccToken, ECToken = ecToken };
 
         [Fact]
-        public void CreateLogEntryInsertsRowAndReturnsItsKey()
+        public void CreateLogEntryInsertsRowAndReturnsItsKeyAndSkipsARecentRepeatWithoutReference()
         {
             int pk = da.CreateLogEntry(Portal, fixture.Key, "C8", "A8", "A", "SALE", "TESTPAY", "0", "agent", 12.5, 0, "ref-8", "WEB");
 
             DataRow row = StandIn.Query(fixture.PaManager, "SELECT * FROM PAY006 WHERE I_PAY006PK = $1", pk).Rows[0];
             Assert.Equal((Portal, "C8", "ref-8", 12.5m), ((int)row["i_portalid"], (string)row["c_customer"], (string)row["c_extreference"], (decimal)row["y_amount"]));
+
+            // A row of -30 stored as this class stores it, '' for no reference, a minute old: 30 with no reference is not inserted.
+            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT, C_EXTREFERENCE) VALUES ($1, 'C8', 'A8', 'A', $2, -30, '')",
+                Portal, DateTime.Now.AddMinutes(-1));
+            Assert.Equal(-1, da.CreateLogEntry(Portal, fixture.Key, "C8", "A8", "A", "SALE", "TESTPAY", "0", "agent", 30, 0, "", "WEB"));
+            Assert.Equal(2L, StandIn.Query(fixture.PaManager, "SELECT count(*) AS n FROM PAY006 WHERE C_CUSTOMER = 'C8'").Rows[0]["n"]);
         }
 
         [Fact]

@@ -339,9 +339,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                 param.Value = amount*-1;
                 dbParams.Add(param);       
                                 
-                // Only the empty string selects the reference branch. A null extReference is not
-                // equal to "", so it takes this branch and binds a null value.
-                if (extReference != "")
+                // A reference that is neither null nor blank selects the reference branch.
+                if (extReference != null && extReference.Trim() != "")
                 {
                     sb2.Append("AND C_EXTREFERENCE = :extReference ");
                     param = new OracleParameter();

@@ -225,7 +225,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     sqlParam.Value = extReference;
                     parms.Add(sqlParam);
                 } else {
-                    sb.Append("AND C_EXTREFERENCE IS NULL ");
+                    sb.Append("AND (C_EXTREFERENCE IS NULL OR C_EXTREFERENCE = '') ");
                     sb.Append("AND T_DATETIME BETWEEN @MinDate AND @MaxDate ");
 
                     DateTime minDate = DateTime.Now.AddMinutes(-10);

@@ -563,15 +563,26 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                 sb.Append("AND I_PAY006PK NOT IN ");
                 sb.Append("(SELECT I_PARENTTRANS ");
                 sb.Append("FROM PAY006 WHERE C_TYPE = 'A') ");
+                sb.Append("AND T_DATETIME BETWEEN ? AND ? ");
                 sb.Append("ORDER BY I_PAY006PK ");
+
+                OleDbParameter dParm = new OleDbParameter();
+                dParm.ParameterName = "StartDate";
+                dParm.OleDbType = OleDbType.DBTimeStamp;
+                dParm.Value = StartDate;
+                webComm.Parameters.Add(dParm);
+
+                dParm = new OleDbParameter();
+                dParm.ParameterName = "EndDate";
+                dParm.OleDbType = OleDbType.DBTimeStamp;
+                dParm.Value = EndDate;
+                webComm.Parameters.Add(dParm);
 
                 aAdap.SelectCommand = webComm;
                 webConn.ConnectionString = ConfigurationManager.AppSettings["OleDbConnectString"].ToString();
                 webConn.Open();
                 webComm.CommandText = sb.ToString();
                 webComm.Connection = webConn;
-                // No parameters are bound, so the date arguments appear only in the log and do not
-                // narrow the result.
                 aAdap.Fill(retSet);
             }
 

@@ -45,8 +45,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
         /// <returns>encoded string with checksum</returns>
         public string EncryptValue(string value, string key)
         {
-            MACTripleDES C = new MACTripleDES();
-            MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
+            using MACTripleDES C = new MACTripleDES();
+            using MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
 
             C.Key = MA.ComputeHash(Encoding.UTF8.GetBytes(key));
 
@@ -64,13 +64,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
         public string DecryptValue(string value, string key)
         {
             string Result = String.Empty;
-            string CheckSum = String.Empty;
-            string CalculatedCheckSum = String.Empty;
+            byte[] CheckSum;
+            byte[] CalculatedCheckSum;
 
             char[] Separator = {SEPARATOR};
 
-            MACTripleDES C = new MACTripleDES();
-            MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
+            using MACTripleDES C = new MACTripleDES();
+            using MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
 
             //// hack due to TripleDESCryptoServiceProvider requirement
                 //// the key must by at least 16 chars long
@@ -79,10 +79,10 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             try
             {
                 Result = Encoding.UTF8.GetString(Convert.FromBase64String(value.Split(Separator)[0]));
-                CheckSum = Encoding.UTF8.GetString(Convert.FromBase64String(value.Split(Separator)[1]));
-                CalculatedCheckSum = Encoding.UTF8.GetString(C.ComputeHash((Encoding.UTF8.GetBytes(Result))));
+                CheckSum = Convert.FromBase64String(value.Split(Separator)[1]);
+                CalculatedCheckSum = C.ComputeHash((Encoding.UTF8.GetBytes(Result)));
 
-                if (CheckSum != CalculatedCheckSum)
+                if (!CryptographicOperations.FixedTimeEquals(CheckSum, CalculatedCheckSum))
                 {
                     throw (new ArgumentException("The data has been corrupted."));
                 }                

@@ -2,7 +2,7 @@
 // the data (zero IV, zero padding), the last 8-byte block. A 16-byte key is taken as K1 K2 K1.
 namespace System.Security.Cryptography
 {
-    public class MACTripleDES
+    public class MACTripleDES : IDisposable
     {
         public byte[] Key { get; set; }
 
@@ -15,5 +15,8 @@ namespace System.Security.Cryptography
                 return cipher[^8..];
             }
         }
+
+        // Holds nothing between calls.
+        public void Dispose() { }
     }
 }

@@ -83,8 +83,9 @@ namespace DataProvider.Tests
 
             Assert.Equal(new[] { "2" }, Column(DataUtilities.GetLastPayment(Portal, "C1", "A1").Tables["PAY006"], "I_PAY006PK"));
             Assert.Equal(new[] { "3", "4", "5" }, Column(DataUtilities.GetNewPAY006Recs(Portal, 2).Tables["PAY006"], "I_PAY006PK"));
-            DataTable missing = DataUtilities.FindMissingApprovalRecords(DateTime.Today.AddDays(-1), DateTime.Today).Tables[0];
+            DataTable missing = DataUtilities.FindMissingApprovalRecords(new DateTime(2024, 4, 1), new DateTime(2024, 4, 30)).Tables[0];
             Assert.Equal(new[] { "4|7" }, missing.Rows.Cast<DataRow>().Select(r => r["I_PAY006PK"] + "|" + r["I_PORTALID"]));
+            Assert.Empty(DataUtilities.FindMissingApprovalRecords(new DateTime(2024, 5, 1), new DateTime(2024, 12, 31)).Tables[0].Rows);
         }
 
         [Fact]

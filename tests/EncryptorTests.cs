@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Advanced.WebService.PaymentGateway.DataProvider;
@@ -34,6 +35,13 @@ namespace DataProvider.Tests
             Assert.Throws<ArgumentException>(() => encryptor.DecryptValue(parts[0] + "-" + otherMac, "server-key"));
             Assert.Throws<ArgumentException>(() => encryptor.DecryptValue(parts[0] + "-" + parts[1], "other-key"));
             Assert.Throws<ArgumentException>(() => encryptor.DecryptValue(parts[0], "server-key"));
+
+            // A checksum changed only in a byte that is no UTF-8 (0xF8-0xFF) reads as the same text, but is not the same checksum.
+            string value = Enumerable.Range(0, 500).Select(i => "v" + i).First(v => Convert.FromBase64String(encryptor.EncryptValue(v, "server-key").Split('-')[1]).Any(b => b >= 0xF8));
+            byte[] mac = Convert.FromBase64String(encryptor.EncryptValue(value, "server-key").Split('-')[1]);
+            int at = Array.FindIndex(mac, b => b >= 0xF8);
+            mac[at] = (byte)(mac[at] == 0xFF ? 0xFE : 0xFF);
+            Assert.Throws<ArgumentException>(() => encryptor.DecryptValue(Convert.ToBase64String(Encoding.UTF8.GetBytes(value)) + "-" + Convert.ToBase64String(mac), "server-key"));
         }
     }
 }

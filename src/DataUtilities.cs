@@ -788,6 +788,16 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             return input.Substring(input.Length - 4).PadLeft(input.Length, 'x');
         }
 
+        /// <summary>
+        /// The external reference as the UTL045 inserts store it: a CSI reference as a number
+        /// ("0042" as "42"), any other as given.
+        /// </summary>
+        internal static string StoredExtReference(string ExtReference, string ExtSource)
+        {
+            int csiReference;
+            return ExtSource.Trim() == "CSI" && int.TryParse(ExtReference, out csiReference) ? csiReference.ToString() : ExtReference;
+        }
+
 
         // This function is called from the advanced website to retrieve the latest approved
         // transaction for the specified PortalID, Customer, and Account.

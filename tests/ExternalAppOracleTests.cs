@@ -44,6 +44,13 @@ namespace DataProvider.Tests
             Assert.Equal(new[] { "V2 PAY -10.5 1", "V3 PAY -10.5 " + Counter("UTL045_PK"), "V4 PAY -10.5" },
                 Rows("SELECT concat_ws(' ', c_customer, c_trancode, n_amount, c_transcode, y_amount, CASE WHEN c_customer <> 'V4' THEN i_utl045pk END) "
                     + "FROM utl045 WHERE c_customer LIKE 'V_' ORDER BY 1"));
+
+            // Repeats with no reference, and with a CSI reference (stored as a number), are found; a payment that is not posted says so.
+            foreach ((string customer, string extRef, string source) in new[] { ("RN", null, "WEB"), ("RN", null, "WEB"), ("RC", "0042", "CSI"), ("RC", "0042", "CSI") })
+                Assert.Equal("", DataUtilities.InsertUTL045_External(Portal, fixture.Key, customer, "A1", "PAY", 9, extRef, "tok", source, 1, DateTime.Now));
+            Assert.Equal(new[] { "RC 42", "RN" }, Rows("SELECT concat_ws(' ', c_customer, c_extreference) FROM utl045 WHERE c_customer LIKE 'R_' ORDER BY 1"));
+            fixture.SetCis("4", "ORACLE");
+            Assert.StartsWith("Failed inserting record into UTL045", DataUtilities.InsertUTL045_External(Portal, fixture.Key, "F4", "A1", "PAY", 9, "NOT-A-NUMBER", "tok", "CSI", 1, DateTime.Now));
         }
 
         [Fact]
@@ -53,7 +60,9 @@ namespace DataProvider.Tests
             ext.PaymentGatewayDA = new Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA.SQLServer(fixture.PaManager, "dbo");
             ext.ExternalSource = "WEB";
             ext.ParameterId = 5;
+            StandIn.FailFirstUtl045Insert(fixture.Cis, "S1");
 
+            // The 20 short of the 100 paid goes to the first row, also when its first attempt fails.
             Assert.Equal("", ext.InsertUTL045(Portal, fixture.Key, "S1", "SA1", "PAY", 100, "SPLIT", "tok", "WEB", 1, DateTime.Now));
 
             Assert.Equal(new[] { "S1 SA1 -50", "S2 SA2 -50" }, Rows("SELECT c_customer, c_account, y_amount FROM utl045 WHERE c_extreference = 'SPLIT' ORDER BY 1"));
@@ -67,6 +76,11 @@ namespace DataProvider.Tests
 
             Assert.Equal(new[] { "-12.5 " + Counter("UTL045_PK") + " 2 True False" },
                 Rows("SELECT y_amount, i_utl045pk, i_paymentgatewayid, l_extrapayaddedinbill, l_extrapaynobill FROM utl045 WHERE c_customer = 'D1'"));
+            Assert.Equal(new[] { "D1 DA1 DON 12.5" }, Rows("SELECT * FROM utl005"));
+
+            // A failed insert is reported, and PaymentAction is not run for it.
+            StandIn.FailFirstUtl045Insert(fixture.Cis, "D2");
+            Assert.NotEqual("", ext.InsertUTL045_2(Portal, fixture.Key, "D2", "DA2", "DON", 7, "R-D2", "tok", "WEB", 2, DateTime.Now, true, false));
             Assert.Equal(new[] { "D1 DA1 DON 12.5" }, Rows("SELECT * FROM utl005"));
         }
 

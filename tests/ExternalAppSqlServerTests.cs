@@ -58,7 +58,13 @@ namespace DataProvider.Tests
             // With no reference, a payment of a few minutes ago with the same values is the same payment.
             Assert.Equal("", Post("C2", 19.99, "", paidAt: DateTime.Now));
             Assert.Equal("", Post("C2", 19.99, "", paidAt: DateTime.Now));
-            Assert.Equal(2, Utl045().Rows.Count);
+            Assert.Equal("", Post("C3", 12, null, paidAt: DateTime.Now));
+            Assert.Equal("", Post("C3", 12, null, paidAt: DateTime.Now));
+            // A CSI reference is stored as a number, and found so the second time.
+            Assert.Equal("", Post("C4", 9, "0042", "CSI"));
+            Assert.Equal("", Post("C4", 9, "0042", "CSI"));
+            Assert.Equal(new object[] { "C1", "C2", "C3", "C4" }, Utl045().Rows.Cast<DataRow>().Select(r => r["c_customer"]));
+            Assert.Equal("42", Utl045().Rows[3]["c_extreference"]);
             Assert.Equal(-25.5m, row["y_amount"]);
             Assert.Equal(new object[] { "C1", "A1", "PAY", "R1", "tok", "WEB", 1, false, PaidAt },
                 new[] { row["c_customer"], row["c_account"], row["c_transcode"], row["c_extreference"], row["m_token"], row["c_extsource"], row["i_paymentgatewayid"], row["l_processed"], row["t_transdt"] });
@@ -85,6 +91,7 @@ namespace DataProvider.Tests
         public void SplitPaymentInsertsOneRowPerQueuedAmountAndClearsTheQueue()
         {
             ConfigurationManager.AppSettings["isPaymentAction"] = "true";
+            StandIn.FailFirstUtl045Insert(fixture.Cis, "S1");
             IPaymentGatewayDA gateway = new GatewaySqlServer(fixture.PaManager, "dbo");
             Assert.True(gateway.InsertPaymentData(PortalFixture.PortalId, fixture.Key, "WEB", 77, new List<CustomerAccountPayment>
             {
@@ -95,14 +102,15 @@ namespace DataProvider.Tests
             ext.ExternalSource = "WEB";
             ext.ParameterId = 77;
 
-            Assert.Equal("", ext.InsertUTL045(PortalFixture.PortalId, fixture.Key, "S1", "SA1", "PAY", 25, "R77", "tok", "WEB", 1, PaidAt));
+            // The queued 25 is over the 20 paid: the second row gets what is left, and the retried first row its whole 10.
+            Assert.Equal("", ext.InsertUTL045(PortalFixture.PortalId, fixture.Key, "S1", "SA1", "PAY", 20, "R77", "tok", "WEB", 1, PaidAt));
 
             DataTable rows = Utl045();
-            Assert.Equal(new object[] { "S1", "SA1", -10m, "S2", "SA2", -15m },
+            Assert.Equal(new object[] { "S1", "SA1", -10m, "S2", "SA2", -10m },
                 new[] { rows.Rows[0]["c_customer"], rows.Rows[0]["c_account"], rows.Rows[0]["y_amount"], rows.Rows[1]["c_customer"], rows.Rows[1]["c_account"], rows.Rows[1]["y_amount"] });
             Assert.Equal(2, rows.Rows.Count);
             DataTable actions = StandIn.Query(fixture.Cis, "SELECT * FROM UTL005 ORDER BY 1");
-            Assert.Equal(new object[] { "S1", "SA1", "PAY", 10m, "S2", "SA2", "PAY", 15m }, actions.Rows[0].ItemArray.Concat(actions.Rows[1].ItemArray));
+            Assert.Equal(new object[] { "S1", "SA1", "PAY", 10m, "S2", "SA2", "PAY", 10m }, actions.Rows[0].ItemArray.Concat(actions.Rows[1].ItemArray));
             Assert.Equal(2, actions.Rows.Count);
             Assert.Equal(0, StandIn.Query(fixture.Queue, "SELECT * FROM CUSTOMERACCOUNTAMOUNT").Rows.Count);
         }
@@ -122,7 +130,7 @@ namespace DataProvider.Tests
                 ConfigurationManager.AppSettings["emailAddressFrom"] = "epay@example.com";
                 ConfigurationManager.AppSettings["emailAddressesTo"] = "ops@example.com";
                 ConfigurationManager.AppSettings["emailSubject"] = "UTL045 alert";
-                Assert.Equal("", Post("F1", 20, "NOT-A-NUMBER", "CSI"));
+                Assert.StartsWith("Failed inserting record into UTL045", Post("F1", 20, "NOT-A-NUMBER", "CSI"));
                 Assert.Contains("Failed converting data to proper type", smtp.Mails.Replace("=" + Environment.NewLine, ""));
             }
             One(Utl045());

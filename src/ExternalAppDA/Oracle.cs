@@ -67,7 +67,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
         /// <summary>
         /// Posts one payment into UTL045, unless a matching row already exists. Returns an empty
-        /// string on success or on a duplicate. Returns the exception message if the insert throws.
+        /// string on success or on a duplicate. Returns the exception message if the insert fails.
         /// Returns a descriptive text for an unknown AppVersion; in that case nothing is inserted.
         /// </summary>
         string IExternalAppDA.InsertUTL045(int PortalID, string Key, string CustomerNumber,
@@ -95,9 +95,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             try
             {
                 // The duplicate check runs before the version switch. A repeated call with the
-                // same customer, account, trans code, amount and reference is therefore logged and
-                // ignored, for every AppVersion.
-                if (!ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, ExtReference))
+                // same customer, account, trans code, amount and reference (as it is stored) is
+                // therefore logged and ignored, for every AppVersion.
+                if (!ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, DataUtilities.StoredExtReference(ExtReference, ExtSource)))
                 {
 
                     ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(PortalID);
@@ -137,9 +137,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (System.Exception ex)
             {
-                // Only exceptions that escape the version methods reach this point. v3 and v4
-                // catch their own failures, so for those versions an empty return does not prove a
-                // row was written.
+                // v3 and v4 log and mail their own failures, then pass them on to this point.
                 rtn = ex.Message;
                 DataUtilities.WriteLog("Oracle : IExternalAppDA::InsertUTL045 - Error: " + ex.Message,
                       System.Diagnostics.TraceEventType.Error, "Error");
@@ -356,38 +354,35 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 double amountBalance = Amount;
                 foreach (CustomerAccountPayment customeraccountpayment in custAccountPayments)
                 {
-                    // The retry loop recomputes customerAmount on every attempt. Because
-                    // amountBalance has already been reduced, a retry in the over-total case gets
-                    // a smaller amount, often zero, and then writes nothing.
+                    // The row's amount is worked out once, so each retry posts the same amount.
+                    double customerAmount = customeraccountpayment.Amount;
+                    if ((lessThanOrder == true) && (addMinusFirstTime == true))
+                        customerAmount += lessThanOrderMinus;
+                    // Worked example for an over split: Amount is 100 and the rows are 70 and
+                    // 50. The first row gives balance 30 and posts 70. The second gives
+                    // balance -20, is trimmed to 30, and the balance becomes 0. Any later rows
+                    // post 0.
+                    if (greaterThanOrder == true)
+                    {
+                        if (amountBalance == 0)
+                        {
+                            customerAmount = 0;
+                        }
+                        else if (amountBalance > 0)
+                        {
+                            amountBalance -= customerAmount;
+
+                        }
+                        if (amountBalance < 0)
+                        {
+                            customerAmount += amountBalance;
+                            amountBalance = 0;
+                        }
+                    }
+                    // Cleared after the first row, which alone takes the shortfall.
+                    addMinusFirstTime = false;
                     for (int i = 0; i < numTimes; i++)
                     {
-                        double customerAmount = customeraccountpayment.Amount;
-                        if ((lessThanOrder == true) && (addMinusFirstTime == true))
-                            customerAmount += lessThanOrderMinus;
-                        // Worked example for an over split: Amount is 100 and the rows are 70 and
-                        // 50. The first row gives balance 30 and posts 70. The second gives
-                        // balance -20, is trimmed to 30, and the balance becomes 0. Any later rows
-                        // post 0.
-                        if (greaterThanOrder == true)
-                        {
-                            if (amountBalance == 0)
-                            {
-                                customerAmount = 0;
-                            }
-                            else if (amountBalance > 0)
-                            {
-                                amountBalance -= customerAmount;
-
-                            }
-                            if (amountBalance < 0)
-                            {
-                                customerAmount += amountBalance;
-                                amountBalance = 0;
-                            }
-                        }
-                        // Cleared after the first attempt of the first row. A retry of that row
-                        // therefore no longer includes the shortfall.
-                        addMinusFirstTime = false;
                         // Rows with nothing left to post are skipped, and so is the read-back
                         // check.
                         if (customerAmount > 0)
@@ -587,7 +582,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                             else
                             {
                                 // This logs each failed attempt, together with its attempt number.
-                                // On the last attempt the row is left unposted.
+                                // When the last attempt fails, the outer catch reports it.
                                 StringBuilder logString = new StringBuilder()
                                   .AppendFormat("Customer ({0})", customeraccountpayment.Customer)
                                   .AppendFormat(", Account ({0})", customeraccountpayment.Account)
@@ -598,14 +593,16 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                     System.Diagnostics.TraceEventType.Error, "Error");
 
                                 string logString2 = "Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")";
+                                if (i + 1 == numTimes)
+                                    throw new Exception(logString2);
                                 if (useEmail)
                                     SendAlertEmail(logString2);
                             }
                         }
                     }
                 }
-                // The stored split rows are cleared once every row has been processed, whether or
-                // not each insert succeeded. If an exception escapes earlier, they are kept.
+                // The stored split rows are cleared once every row has been posted. If an exception
+                // escapes earlier, they are kept.
                 if (_parameterId > 0)
                     _paymentGatewayDA.ClearPaymentData(PortalID, Key, _externalSource, _parameterId);
             }
@@ -615,15 +612,15 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 DataUtilities.WriteLog(msg, System.Diagnostics.TraceEventType.Error, "Error");
                 if (useEmail)
                     SendAlertEmail(msg);
-
+                throw;
             }
 
         }
 
         /// <summary>
         /// Variant of the "3" insert with two extra flag columns. It writes a single row for the
-        /// caller's account, makes no retry and no read-back check, and only logs an insert
-        /// failure.
+        /// caller's account, makes no retry and no read-back check, and logs an insert failure
+        /// and passes it on.
         /// </summary>
         private void InsertUTL045_v3_2(ExternalConnectionInfo CISConfig, int PortalID, string Key, string CustomerNumber,
 				string AccountNumber, string TransCode, double Amount,
@@ -798,13 +795,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             try
             {
-                // for OTHER Insert, we don't care about the result
                 db.Insert(DataUtilities.SQLParse(sqlCommand.ToString(), schema), parameters);
             }
             catch (Exception e)
             {
                 string msg = "ExternalAppDAOracle::InsertUTL045_v3_2:Failed inserting record into UTL045. Exception -" + e.ToString();
                 DataUtilities.WriteLog(msg, System.Diagnostics.TraceEventType.Error, "Error");
+                throw;
             }
         }
 
@@ -955,31 +952,30 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 double amountBalance = Amount;
                 foreach (CustomerAccountPayment customeraccountpayment in custAccountPayments)
                 {
-                    // Each retry recomputes customerAmount against the reduced amountBalance,
-                    // exactly as in v3.
+                    // The row's amount is worked out once, so each retry posts the same amount.
+                    double customerAmount = customeraccountpayment.Amount;
+                    if ((lessThanOrder == true) && (addMinusFirstTime == true))
+                        customerAmount += lessThanOrderMinus;
+                    if (greaterThanOrder == true)
+                    {
+                        if (amountBalance == 0)
+                        {
+                            customerAmount = 0;
+                        }
+                        else if (amountBalance > 0)
+                        {
+                            amountBalance -= customerAmount;
+
+                        }
+                        if (amountBalance < 0)
+                        {
+                            customerAmount += amountBalance;
+                            amountBalance = 0;
+                        }
+                    }
+                    addMinusFirstTime = false;
                     for (int i = 0; i < numTimes; i++)
                     {
-                        double customerAmount = customeraccountpayment.Amount;
-                        if ((lessThanOrder == true) && (addMinusFirstTime == true))
-                            customerAmount += lessThanOrderMinus;
-                        if (greaterThanOrder == true)
-                        {
-                            if (amountBalance == 0)
-                            {
-                                customerAmount = 0;
-                            }
-                            else if (amountBalance > 0)
-                            {
-                                amountBalance -= customerAmount;
-
-                            }
-                            if (amountBalance < 0)
-                            {
-                                customerAmount += amountBalance;
-                                amountBalance = 0;
-                            }
-                        }
-                        addMinusFirstTime = false;
                         if (customerAmount > 0)
                         {
                             string CSI_ExtReference = "";
@@ -1118,6 +1114,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                   .AppendFormat(", ExtReference ({0})", CSI_ExtReference);
                                 DataUtilities.WriteLog("Oracle : ExternalAppDA::Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")",
                                     System.Diagnostics.TraceEventType.Error, "Error");
+                                if (i + 1 == numTimes)
+                                    throw new Exception("Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")");
                             }
                         }
                     }
@@ -1130,13 +1128,15 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             {
                 string msg = "InsertUTL045_v4 Exception -" + ex.ToString();
                 DataUtilities.WriteLog(msg, System.Diagnostics.TraceEventType.Error, "Error");
+                throw;
             }
         }
 
         /// <summary>
         /// Posts a payment with bank-draft details: one UTL045 row, then one UTL145 row holding the
         /// encrypted branch and account numbers. Returns true if a row was posted, and also when a
-        /// duplicate was found. Returns false only when the insert path throws.
+        /// duplicate was found. Returns false when the insert path throws or the AppVersion is
+        /// unknown. A failed duplicate check is passed on.
         /// </summary>
         bool IExternalAppDA.InsertUTL045_V3_NoPayAuthorizer(ExternalConnectionInfo CISConfig,
             string CustomerNumber, string AccountNumber, string TransCode, double Amount,
@@ -1224,8 +1224,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     if (commandstr != null)
                     {
                         // For an AppVersion other than "2", "3" or "4", the column lists stay
-                        // empty. The second switch then inserts nothing, yet result is still set
-                        // to true.
+                        // empty. The second switch then inserts nothing and returns false.
                         switch (commandstr)
                         {
                             case "2":
@@ -1342,7 +1341,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 }
                             default:
                                 {
-                                    break;
+                                    return false;
                                 }
                         }
                     }
@@ -1677,12 +1676,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             bool goodPaymentPath = false;
             try
             {
-                if (!ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, ExtReference))
+                if (!ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, DataUtilities.StoredExtReference(ExtReference, ExtSource)))
                 {
                     ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(PortalID);
 
-                    // InsertUTL045_v3_2 catches its own insert failure. An exception can still
-                    // come from a non-numeric CSI reference, and it lands in the catch below.
+                    // An insert failure, or a non-numeric CSI reference, lands in the catch below.
                     InsertUTL045_v3_2(CISConfig, PortalID, Key, CustomerNumber, AccountNumber,
                         TransCode, Amount, ExtReference, Token, ExtSource, PaymentGatwayID,
                         PaymentDate, isExtraPayAddedInBill, isExtraPayNoBill);
@@ -2011,8 +2009,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         /// Duplicate check used before and after inserts. A row matches on customer, account, trans
         /// code and the negated amount. With a reference, the reference must match too. Without
         /// one, the row must have no reference and a transaction date from 10 minutes before to 5
-        /// minutes after now. Query errors return false, so a failed check is treated as "not
-        /// found".
+        /// minutes after now. A query error is logged and passed on.
         /// </summary>
         private bool ExistInUTL045(string customerNum, string accountNum, string transCode, double amount, string extReference)
         {
@@ -2069,9 +2066,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 sqlParms.Add(pmXtrn);
 
 
-                // Only the exact empty string takes the time-window branch. A reference made of
-                // blanks is compared as given.
-                if (extReference != "")
+                // Only a null or empty reference (both stored as NULL) takes the time-window
+                // branch. A reference made of blanks is compared as given.
+                if (!string.IsNullOrEmpty(extReference))
                 {
 
                     sql.Append("AND C_EXTREFERENCE = :extReference ");
@@ -2117,6 +2114,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             {
                 string strData = "ExistInUTL045 Error querying the database - " + e.Message;
                 DataUtilities.WriteLog(strData, System.Diagnostics.TraceEventType.Error, "Error");
+                throw;
             }
             return result;
         }
@@ -2781,7 +2779,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 else
                 {
-                    MailMessage msg = new MailMessage();
+                    using MailMessage msg = new MailMessage();
 
                     msg.From = new MailAddress(senderAddress);
 
@@ -2795,7 +2793,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                         msg.To.Add(new MailAddress(emailAdd));
                     }
 
-                    SmtpClient smtp = new SmtpClient(smtpServer);
+                    using SmtpClient smtp = new SmtpClient(smtpServer);
                     smtp.Send(msg);
                 }
             }

@@ -85,7 +85,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             string sResult = string.Empty;
             try
             {
-                if (ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, ExtReference) == false)
+                if (ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, DataUtilities.StoredExtReference(ExtReference, ExtSource)) == false)
                 {
                     var extInfo = DataUtilities.GetExternalConnectionInfo(PortalID);
                     switch (extInfo.AppVersion)
@@ -296,39 +296,39 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 // Loop payment data array
                 foreach (CustomerAccountPayment payData in lstPaymentData)
                 {
+                    #region Calculate new amount depending on the difference and the extra amount to add
+
+                    //There is more amount
+                    double sumAmount = payData.Amount;
+                    if (IsMore && extraAmountAdd)
+                        sumAmount = sumAmount + diffPaymentAmount;
+                    // There is less amount
+                    if (isLess)
+                    {
+                        if (newAmount == 0)
+                            sumAmount = 0;
+                        else
+                        {
+                            if (newAmount > 0)
+                                newAmount -= sumAmount;
+
+                            if (newAmount < 0)
+                            {
+                                // Cal = sumAmount + newAmount
+                                sumAmount = sumAmount + newAmount;
+                                // Now the new amount become 0
+                                newAmount = 0;
+                            }
+                        }
+                    }
+
+                    extraAmountAdd = false;
+
+                    #endregion
+
                     // Attempts loop
                     for (int i = 0; i < NumberOfAttemptsToUTL045; i++)
                     {
-                        #region Calculate new amount depending on the difference and the extra amount to add
-
-                        //There is more amount
-                        double sumAmount = payData.Amount;
-                        if (IsMore && extraAmountAdd)
-                            sumAmount = sumAmount + diffPaymentAmount;
-                        // There is less amount
-                        if (isLess)
-                        {
-                            if (newAmount == 0)
-                                sumAmount = 0;
-                            else
-                            {
-                                if (newAmount > 0)
-                                    newAmount -= sumAmount;
-
-                                if (newAmount < 0)
-                                {
-                                    // Cal = sumAmount + newAmount
-                                    sumAmount = sumAmount + newAmount;
-                                    // Now the new amount become 0
-                                    newAmount = 0;
-                                }
-                            }
-                        }
-
-                        extraAmountAdd = false;
-
-                        #endregion
-
                         if (sumAmount > 0)
                         {
                             // Get the external reference
@@ -538,6 +538,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 DataUtilities.WriteLog("ExternalAppDASQL::Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")", TraceEventType.Error, "Error");
                                 string message6 = "Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")";
 
+                                // The last attempt failed too: the payment is not posted, and the outer catch reports it
+                                if (i + 1 == NumberOfAttemptsToUTL045) throw new Exception(message6);
+
                                 // Jira 8413: send an email if process to insert in UTL045 fail
                                 if (isSendEmail) SendAlertEmail(message6);
 
@@ -563,7 +566,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
                 // Jira 8413: send an email if process to insert in UTL045 fail
                 if (isSendEmail) SendAlertEmail(message);
-                
+                throw;
             }
         }
 
@@ -628,39 +631,39 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 // Loop payment data array
                 foreach (CustomerAccountPayment payData in lstPaymentData)
                 {
+                    #region Calculate new amount depending on the difference and the extra amount to add
+
+                    //There is more amount
+                    double sumAmount = payData.Amount;
+                    if (IsMore && extraAmountAdd)
+                        sumAmount = sumAmount + diffPaymentAmount;
+                    // There is less amount
+                    if (isLess)
+                    {
+                        if (newAmount == 0)
+                            sumAmount = 0;
+                        else
+                        {
+                            if (newAmount > 0)
+                                newAmount -= sumAmount;
+
+                            if (newAmount < 0)
+                            {
+                                // Cal = sumAmount + newAmount
+                                sumAmount = sumAmount + newAmount;
+                                // Now the new amount become 0
+                                newAmount = 0;
+                            }
+                        }
+                    }
+
+                    extraAmountAdd = false;
+
+                    #endregion
+
                     // Attempts loop
                     for (int i = 0; i < NumberOfAttemptsToUTL045; i++)
                     {
-                        #region Calculate new amount depending on the difference and the extra amount to add
-
-                        //There is more amount
-                        double sumAmount = payData.Amount;
-                        if (IsMore && extraAmountAdd)
-                            sumAmount = sumAmount + diffPaymentAmount;
-                        // There is less amount
-                        if (isLess)
-                        {
-                            if (newAmount == 0)
-                                sumAmount = 0;
-                            else
-                            {
-                                if (newAmount > 0)
-                                    newAmount -= sumAmount;
-
-                                if (newAmount < 0)
-                                {
-                                    // Cal = sumAmount + newAmount
-                                    sumAmount = sumAmount + newAmount;
-                                    // Now the new amount become 0
-                                    newAmount = 0;
-                                }
-                            }
-                        }
-
-                        extraAmountAdd = false;
-
-                        #endregion
-
                         if (sumAmount > 0)
                         {
                             // Get the external reference
@@ -790,6 +793,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                         .AppendFormat(", ExtReference ({0})", extRef);
                                 DataUtilities.WriteLog("SQLServer : ExternalAppDA::Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")", TraceEventType.Error, "Error");
                                 string message = "Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")";
+
+                                // The last attempt failed too: the payment is not posted, and the outer catch reports it
+                                if (i + 1 == NumberOfAttemptsToUTL045) throw new Exception(message);
                                 SendAlertEmail(message);
                             }
                             else
@@ -814,6 +820,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
 
                 SendAlertEmail(message);
+                throw;
             }
         }
 
@@ -957,7 +964,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             try
             {
                 // Check pago duplicado
-                if (ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, ExtReference) == false)
+                if (ExistInUTL045(CustomerNumber, AccountNumber, TransCode, Amount, DataUtilities.StoredExtReference(ExtReference, ExtSource)) == false)
                 {
                     var extInfo = DataUtilities.GetExternalConnectionInfo(PortalID);
                     // PBI 19059
@@ -1404,6 +1411,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                             UTL045PK = db.Insert(DataUtilities.SQLParse(query.ToString(), schema),true, parameters);
                             InsertUTL145_v4(branchNum, bankAccountNum, accountType, ACHCustomerName, UTL045PK);
                             break;
+                        default:
+                            return false;
                     }
 
                     if (ExistInUTL145(UTL045PK, CustomerNumber, AccountNumber) == false)
@@ -1856,7 +1865,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 parameters.Add(param);
 
                 // PBI 9993
-                if (extReference.Trim() != "")
+                if (!string.IsNullOrWhiteSpace(extReference))
                 {
                     query.Append("AND C_EXTREFERENCE = @extReference ");
                     param = new SqlParameter();
@@ -1900,6 +1909,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             {
                 string methodName = "ExistInUTL045 Error querying the database - " + exc.Message;
                 DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                throw;
             }
 
             return exist;
@@ -2525,7 +2535,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     return;
                 }
 
-                MailMessage email = new MailMessage();
+                using MailMessage email = new MailMessage();
                 email.From = new MailAddress(emailAddressFrom);
                 email.Subject = emailSubject;
                 email.Body = msgBody;
@@ -2536,7 +2546,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     email.To.Add(new MailAddress(to));
                 }
 
-                SmtpClient client = new SmtpClient(smtpServer);
+                using SmtpClient client = new SmtpClient(smtpServer);
                 client.Send(email);
 
             }

@@ -44,6 +44,11 @@ namespace DataProvider.Tests.Support
             return connectionString;
         }
 
+        /// <summary>Makes the first UTL045 insert for the customer fail, as a deadlock would; later ones go through.</summary>
+        public static void FailFirstUtl045Insert(string cis, string customer) => Execute(cis, "CREATE SEQUENCE fail_" + customer
+            + "; CREATE FUNCTION fail_" + customer + "() RETURNS trigger LANGUAGE plpgsql AS $$ BEGIN IF nextval('fail_" + customer + "') = 1 THEN RAISE EXCEPTION 'deadlock'; END IF; RETURN NEW; END $$"
+            + "; CREATE TRIGGER fail_" + customer + " BEFORE INSERT ON UTL045 FOR EACH ROW WHEN (NEW.C_CUSTOMER = '" + customer + "') EXECUTE FUNCTION fail_" + customer + "()");
+
         /// <summary>Runs SQL with $1, $2 ... bound to the values in order.</summary>
         public static void Execute(string connectionString, string sql, params object[] values)
         {

@@ -2,7 +2,7 @@
 // System.Data.OracleClient. SQL Server and Oracle servers can't be had here, so every command is handed
 // on to the stand-in PostgreSQL server (stubs/postgres) through Npgsql. The SQL is translated here, in
 // one place, and only as far as the library's own SQL needs: ?, @name and :name markers to positional
-// ones, SELECT TOP n and WHERE ROWNUM <= n to LIMIT n, SYSDATE, seq.NEXTVAL, CONVERT(type, x, style),
+// ones, SELECT TOP n and WHERE ROWNUM <= n to LIMIT n, SYSDATE, seq.NEXTVAL and CURRVAL, CONVERT(type, x, style),
 // TO_DATE, and a stored-procedure call that fills the caller's Output parameters. Values go as untyped
 // text, so the server takes them as the column or argument they meet needs.
 using System;
@@ -236,7 +236,7 @@ namespace PostgresStandIn
         {
             sql = BindMarkers(sql, marker, parameters, bound);
             sql = Regex.Replace(sql, @"\bSYSDATE\b", "LOCALTIMESTAMP", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\b(\w+)\.NEXTVAL\b", "nextval('$1')", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\b(\w+)\.(NEXTVAL|CURRVAL)\b", "$2('$1')", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\)\s*(\w+\s+)?WHERE\s+ROWNUM\s*<=\s*(\d+)",
                 m => ") " + (m.Groups[1].Success ? m.Groups[1].Value : "AS rownum_rows ") + "LIMIT " + m.Groups[2].Value,
                 RegexOptions.IgnoreCase);

@@ -31,13 +31,16 @@ namespace DataProvider.Tests
         [Fact]
         public void CreateLogEntryInsertsAndSkipsARecentRepeatWithoutReference()
         {
+            // Another writer's row with a higher key: the key returned is still this insert's own.
+            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PAY006PK, I_PORTALID, C_CUSTOMER) VALUES (900007, 7, 'X-LOG')");
             int pk = da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 25.5, 0, "REF-1", "WEB");
             DataTable row = StandIn.Query(fixture.PaManager, "SELECT c_customer, y_amount FROM pay006 WHERE i_pay006pk = $1", pk);
             Assert.Equal("C-LOG", row.Rows[0]["c_customer"]);
             Assert.Equal(25.5m, row.Rows[0]["y_amount"]);
+            Assert.Equal(-1, da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 25.5, 0, "REF-1", "WEB"));
 
-            // A row of -30 (what the duplicate check seeks for 30) a minute old, no reference: 30 with no reference is not inserted.
-            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT) VALUES (7, 'C-LOG', 'A-LOG', 'A', $1, -30)",
+            // A row of 30 (as this class stores 30) a minute old, no reference: 30 with no reference is not inserted.
+            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT) VALUES (7, 'C-LOG', 'A-LOG', 'A', $1, 30)",
                 DateTime.Now.AddMinutes(-1));
             Assert.Equal(-1, da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 30, 0, "", "WEB"));
             Assert.Equal(-1, da.CreateLogEntry(PortalFixture.PortalId, fixture.Key, "C-LOG", "A-LOG", "A", "PAY", "TESTPAY", "0", "agent", 30, 0, null, "WEB"));

@@ -39,13 +39,16 @@ namespace DataProvider.Tests
         [Fact]
         public void CreateLogEntryInsertsRowAndReturnsItsKeyAndSkipsARecentRepeatWithoutReference()
         {
+            // Another writer's row with a higher key: the key returned is still this insert's own.
+            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PAY006PK, I_PORTALID, C_CUSTOMER, T_DATETIME) VALUES (900008, $1, 'X8', LOCALTIMESTAMP)", Portal);
             int pk = da.CreateLogEntry(Portal, fixture.Key, "C8", "A8", "A", "SALE", "TESTPAY", "0", "agent", 12.5, 0, "ref-8", "WEB");
 
             DataRow row = StandIn.Query(fixture.PaManager, "SELECT * FROM PAY006 WHERE I_PAY006PK = $1", pk).Rows[0];
             Assert.Equal((Portal, "C8", "ref-8", 12.5m), ((int)row["i_portalid"], (string)row["c_customer"], (string)row["c_extreference"], (decimal)row["y_amount"]));
+            Assert.Equal(-1, da.CreateLogEntry(Portal, fixture.Key, "C8", "A8", "A", "SALE", "TESTPAY", "0", "agent", 12.5, 0, "ref-8", "WEB"));
 
-            // A row of -30 stored as this class stores it, '' for no reference, a minute old: 30 with no reference is not inserted.
-            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT, C_EXTREFERENCE) VALUES ($1, 'C8', 'A8', 'A', $2, -30, '')",
+            // A row of 30 stored as this class stores it, '' for no reference, a minute old: 30 with no reference is not inserted.
+            StandIn.Execute(fixture.PaManager, "INSERT INTO PAY006 (I_PORTALID, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, Y_AMOUNT, C_EXTREFERENCE) VALUES ($1, 'C8', 'A8', 'A', $2, 30, '')",
                 Portal, DateTime.Now.AddMinutes(-1));
             Assert.Equal(-1, da.CreateLogEntry(Portal, fixture.Key, "C8", "A8", "A", "SALE", "TESTPAY", "0", "agent", 30, 0, "", "WEB"));
             Assert.Equal(2L, StandIn.Query(fixture.PaManager, "SELECT count(*) AS n FROM PAY006 WHERE C_CUSTOMER = 'C8'").Rows[0]["n"]);
@@ -103,6 +106,8 @@ namespace DataProvider.Tests
             // Same type, last name and routing number with a later date: the stored e-check is updated; an earlier one is left alone.
             Assert.True(da.AddCustomerPaymentHistoryItem(Portal, fixture.Key, Item("|CHK|2031-06-01|75|", "", Enc("|999888777|SMITH|021000021|Q|JOHN|JR|")), Sys.EncKey, Sys.Iteration, Sys.Salt, Sys.Vector));
             Assert.True(da.AddCustomerPaymentHistoryItem(Portal, fixture.Key, Item("|CHK|2020-01-01|10|", "", ecToken), Sys.EncKey, Sys.Iteration, Sys.Salt, Sys.Vector));
+            // No middle initial or suffix: each part keeps its place.
+            Assert.True(da.AddCustomerPaymentHistoryItem(Portal, fixture.Key, Item("|CHK|2031-07-01|75|", "", Enc("|999888777|SMITH|021000021||JOHN||")), Sys.EncKey, Sys.Iteration, Sys.Salt, Sys.Vector));
             // A failed insert is reported (PostgreSQL refuses the NUL character).
             Assert.False(da.AddCustomerPaymentHistoryItem(Portal, fixture.Key, new PaymentHistoryItem { Customer = "C11", Account = "A11-2", Info = "\0" }, Sys.EncKey, Sys.Iteration, Sys.Salt, Sys.Vector));
 
@@ -110,8 +115,8 @@ namespace DataProvider.Tests
             Assert.Equal(2, items.Count);
             PaymentHistoryItem card = items.Single(i => i.Info == "|VISA|2030-01-01|100|CC|");
             Assert.Equal("4111111111111111", Dec(card.CCToken));
-            PaymentHistoryItem check = items.Single(i => i.Info == "|CHK|2031-06-01|75|");
-            Assert.Equal("|999888777|*MITH||Q|JOHN|JR|", Dec(check.ECToken));
+            PaymentHistoryItem check = items.Single(i => i.Info == "|CHK|2031-07-01|75|");
+            Assert.Equal("|999888777|*MITH|||JOHN||", Dec(check.ECToken));
 
             Assert.True(da.DeleteCustomerPaymentHistoryItem(Portal, fixture.Key, card));
             Assert.Equal(check.ID, Assert.Single(da.RetrieveCustomerPaymentHistoryItems(Portal, fixture.Key, "C11", "A11", Sys)).ID);

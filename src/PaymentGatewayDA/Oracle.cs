@@ -170,9 +170,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                     param = new OracleParameter();
                     param.ParameterName = ":theAmount";
                     param.OracleType = OracleType.Number;
-                    // The amount is stored exactly as passed. ExistInPAY006 searches for its
-                    // negation, so callers are expected to pass it with the sign used in that
-                    // comparison.
+                    // The amount is stored exactly as passed, and ExistInPAY006 searches for it so.
                     param.Value = dblAmount;
                     cmdInsert.Parameters.Add(param);
 
@@ -208,23 +206,22 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                     adapter.InsertCommand = cmdInsert;
                     adapter.InsertCommand.ExecuteNonQuery();
 
-                    //retrieve ipk for returning
-                    cmdSelect.CommandText = "SELECT MAX(I_PAY006PK) AS IPK FROM PAY006";
+                    //retrieve ipk for returning: the key this session's insert drew
+                    cmdSelect.CommandText = "SELECT PAY006_ID_SEQ.CURRVAL AS IPK FROM DUAL";
                     cmdSelect.Connection = conn;
                     ds.Clear();
                     adapter.Fill(ds);
-                    // The connection is closed only on the success path. When an exception is
-                    // thrown, the catch block does not close it.
                     conn.Close();
-                    // ds.Tables[0] has exactly one row, because MAX always returns one row. On an
-                    // empty table the value is DBNull, which int.Parse rejects; the method then
-                    // returns -1.
                     ipk = int.Parse(ds.Tables[0].Rows[0]["IPK"].ToString());
                 }
                 catch (Exception err)
                 {
                     ipk = -1;
                     DataUtilities.WriteLog("Oracle : IPaymentGatewayDA::CreateLogEntry - Error: " + err.Message, TraceEventType.Error, "Error");
+                }
+                finally
+                {
+                    conn.Close();
                 }
             }
             else
@@ -334,9 +331,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                 param = new OracleParameter();
                 param.ParameterName = ":amount";
                 param.OracleType = OracleType.Double;
-                // Matches rows whose stored amount is the negation of the argument. For example,
-                // an amount of 25.50 matches rows with Y_AMOUNT = -25.50.
-                param.Value = amount*-1;
+                // Matches rows whose stored amount is the argument, as CreateLogEntry stores it.
+                param.Value = amount;
                 dbParams.Add(param);       
                                 
                 // A reference that is neither null nor blank selects the reference branch.

@@ -153,7 +153,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     sqlCommand.Connection = sqlConnection;
                     sqlAdapter.InsertCommand = insCommand;
                     sqlAdapter.InsertCommand.ExecuteNonQuery();
-                    sqlCommand.CommandText = "SELECT MAX(I_PAY006PK) AS IPK FROM PAY006";
+                    sqlCommand.CommandText = "SELECT SCOPE_IDENTITY() AS IPK";
                     ds.Clear();
                     sqlAdapter.Fill(ds);
                     sqlConnection.Close();
@@ -161,6 +161,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 } catch (Exception ex) {
                     iGlobalTransactionID = -1;
                     DataUtilities.WriteLog("SQLServer : IPaymentGatewayDA::CreateLogEntry - Error: " + ex.Message, TraceEventType.Error, "Error");
+                } finally {
+                    sqlConnection.Close();
                 }
             } else {
                 iGlobalTransactionID = -1;
@@ -213,7 +215,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 sqlParam = new SqlParameter();
                 sqlParam.ParameterName = "@amount";
                 sqlParam.DbType = System.Data.DbType.Double;
-                sqlParam.Value = -amount;
+                sqlParam.Value = amount;
                 parms.Add(sqlParam);
 
                 if (extReference != null && extReference.Trim() != "") {
@@ -573,7 +575,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             bool updateExisting = false;
 
             string newECToken = AESEncryption.Decrypt(newItem.ECToken, EncKey, salt, HashAlgorithm.SHA1, iteration, vector, KeySize.KeySize256);
-            string[] newCKSegments = newECToken.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] newCKSegments = newECToken.Split(new char[] { '|' });
             string[] newInfo = newItem.Info.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
             // extract the info segments
@@ -582,12 +584,12 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             double cExpAmt = double.Parse(newInfo[2]);
 
             // extract the pmt prof segments
-            string cAcctNum = newCKSegments[0];
-            string cLastName = newCKSegments[1];
-            string cRtgNum = newCKSegments[2];
-            string cMidInit = newCKSegments[3];
-            string cFirstName = newCKSegments[4];
-            string cSuffix = newCKSegments[5];
+            string cAcctNum = newCKSegments[1];
+            string cLastName = newCKSegments[2];
+            string cRtgNum = newCKSegments[3];
+            string cMidInit = newCKSegments[4];
+            string cFirstName = newCKSegments[5];
+            string cSuffix = newCKSegments[6];
             string[] eSegments = null;
             string[] existingCKSegments = null;
             string existingECToken = "";
@@ -603,18 +605,18 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             foreach (DataRow row in dtExisting.Rows) {
                 if (!(row["CK_TOKEN"] == null || String.IsNullOrEmpty(row["CK_TOKEN"].ToString().Trim()))) {
                     existingECToken = AESEncryption.Decrypt(row["CK_TOKEN"].ToString().Trim(), EncKey, salt, HashAlgorithm.SHA1, iteration, vector, KeySize.KeySize256);
-                    existingCKSegments = existingECToken.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                    existingCKSegments = existingECToken.Split(new char[] { '|' });
                     eSegments = row["INFO"].ToString().Trim().Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
                     eType = eSegments[0];
                     eCreated = DateTime.Parse(eSegments[1]);
 
-                    eAcctNum = existingCKSegments[0];
-                    eLName = existingCKSegments[1];
-                    eRNum = existingCKSegments[2];
-                    eMInit = existingCKSegments[3];
-                    eFName = existingCKSegments[4];
-                    eSfx = existingCKSegments[5];
+                    eAcctNum = existingCKSegments[1];
+                    eLName = existingCKSegments[2];
+                    eRNum = existingCKSegments[3];
+                    eMInit = existingCKSegments[4];
+                    eFName = existingCKSegments[5];
+                    eSfx = existingCKSegments[6];
                     
                     // found a match
                     if (eType.Equals(cType)) {

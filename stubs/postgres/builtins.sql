@@ -1,7 +1,9 @@
 -- Stand-in for the SQL Server / Oracle built-ins that the library's given SQL calls, created in each
--- database of the stand-in server. SYSDATE, seq.NEXTVAL, TOP, ROWNUM and CONVERT are translated by
+-- database of the stand-in server. SYSDATE, seq.NEXTVAL and CURRVAL, TOP, ROWNUM and CONVERT are translated by
 -- the providers instead (stubs/PgProvider.cs). Safe to run again.
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT LOCALTIMESTAMP::timestamp';
+-- The key the session's last insert drew.
+CREATE OR REPLACE FUNCTION scope_identity() RETURNS bigint LANGUAGE sql AS 'SELECT lastval()';
 CREATE OR REPLACE FUNCTION year(d timestamp) RETURNS integer LANGUAGE sql AS 'SELECT EXTRACT(YEAR FROM d)::integer';
 CREATE OR REPLACE FUNCTION month(d timestamp) RETURNS integer LANGUAGE sql AS 'SELECT EXTRACT(MONTH FROM d)::integer';
 CREATE OR REPLACE FUNCTION charindex(find text, search text) RETURNS integer LANGUAGE sql AS 'SELECT strpos(search, find)';
@@ -12,5 +14,6 @@ DO $$ BEGIN
     CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = text_plus);
   END IF;
 END $$;
+CREATE OR REPLACE VIEW dual AS SELECT 'X'::varchar AS dummy;
 CREATE OR REPLACE VIEW sysobjects AS SELECT oid::bigint AS id, upper(relname::text) AS name FROM pg_class;
 CREATE OR REPLACE VIEW syscolumns AS SELECT attrelid::bigint AS id, upper(attname::text) AS name FROM pg_attribute WHERE attnum > 0;

@@ -3,7 +3,7 @@
 // on to the stand-in PostgreSQL server (stubs/postgres) through Npgsql. The SQL is translated here, in
 // one place, and only as far as the library's own SQL needs: ?, @name and :name markers to positional
 // ones, SELECT TOP n and WHERE ROWNUM <= n to LIMIT n, SYSDATE, seq.NEXTVAL and CURRVAL, CONVERT(type, x, style),
-// TO_DATE, and a stored-procedure call that fills the caller's Output parameters. Values go as untyped
+// TO_DATE, a batch of statements, and a stored-procedure call that fills the caller's Output parameters. Values go as untyped
 // text, so the server takes them as the column or argument they meet needs.
 using System;
 using System.Collections;
@@ -120,12 +120,19 @@ namespace PostgresStandIn
         private NpgsqlCommand Translate()
         {
             List<DbParameter> bound = new List<DbParameter>();
+            // Npgsql runs a batch of statements only with named markers; it runs as one transaction.
+            string placeholder = CommandType != CommandType.StoredProcedure && PgSql.IsBatch(CommandText) ? "@p" : "$";
             string sql = CommandType == CommandType.StoredProcedure
                 ? PgSql.Call(CommandText, parameters, bound)
-                : PgSql.Translate(CommandText, marker, parameters, bound);
+                : PgSql.Translate(CommandText, marker, parameters, bound, placeholder);
             NpgsqlCommand command = new NpgsqlCommand(sql, ((PgConnection)Connection).Inner);
             foreach (DbParameter parameter in bound)
-                command.Parameters.Add(new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = PgSql.Text(Bind(parameter.Value)) });
+                command.Parameters.Add(new NpgsqlParameter
+                {
+                    ParameterName = placeholder == "$" ? "" : "p" + (command.Parameters.Count + 1),
+                    NpgsqlDbType = NpgsqlDbType.Unknown,
+                    Value = PgSql.Text(Bind(parameter.Value)),
+                });
             return command;
         }
     }
@@ -232,9 +239,20 @@ namespace PostgresStandIn
             return "CALL " + procedure + "(" + string.Join(", ", arguments) + ")";
         }
 
-        internal static string Translate(string sql, char marker, IList parameters, List<DbParameter> bound)
+        /// <summary>Whether the text holds more than one statement, as a SQL Server batch may.</summary>
+        internal static bool IsBatch(string sql)
         {
-            sql = BindMarkers(sql, marker, parameters, bound);
+            for (int i = 0; i < sql.Length; i++)
+            {
+                if (sql[i] == '\'') i = LiteralEnd(sql, i);
+                else if (sql[i] == ';' && sql.Substring(i + 1).Trim().Length > 0) return true;
+            }
+            return false;
+        }
+
+        internal static string Translate(string sql, char marker, IList parameters, List<DbParameter> bound, string placeholder)
+        {
+            sql = BindMarkers(sql, marker, parameters, bound, placeholder);
             sql = Regex.Replace(sql, @"\bSYSDATE\b", "LOCALTIMESTAMP", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\b(\w+)\.(NEXTVAL|CURRVAL)\b", "$2('$1')", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\)\s*(\w+\s+)?WHERE\s+ROWNUM\s*<=\s*(\d+)",
@@ -294,7 +312,7 @@ namespace PostgresStandIn
             return sql;
         }
 
-        private static string BindMarkers(string sql, char marker, IList parameters, List<DbParameter> bound)
+        private static string BindMarkers(string sql, char marker, IList parameters, List<DbParameter> bound, string placeholder)
         {
             StringBuilder text = new StringBuilder();
             for (int i = 0; i < sql.Length; i++)
@@ -309,7 +327,7 @@ namespace PostgresStandIn
                 else if (c == '?' && marker == '?')
                 {
                     bound.Add((DbParameter)parameters[bound.Count]);
-                    text.Append('$').Append(bound.Count);
+                    text.Append(placeholder).Append(bound.Count);
                 }
                 else if (c == marker && marker != '?' && i + 1 < sql.Length && (char.IsLetter(sql[i + 1]) || sql[i + 1] == '_')
                     && (i == 0 || !(char.IsLetterOrDigit(sql[i - 1]) || sql[i - 1] == '_' || sql[i - 1] == marker)))
@@ -321,7 +339,7 @@ namespace PostgresStandIn
                         p => string.Equals(p.ParameterName.TrimStart('@', ':'), name, StringComparison.OrdinalIgnoreCase));
                     if (parameter == null) throw new ArgumentException("No value given for " + marker + name);
                     if (!bound.Contains(parameter)) bound.Add(parameter);
-                    text.Append('$').Append(bound.IndexOf(parameter) + 1);
+                    text.Append(placeholder).Append(bound.IndexOf(parameter) + 1);
                     i = end - 1;
                 }
                 else

@@ -85,7 +85,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                        .Append("VALUES ")
                        .Append("(@portalID, @customerNumber, @accountNumber, @type, ")
                        .Append("GetDate(), @callCode, @thirdParty, @controlCode, @amount, ")
-                       .Append("@extReference, @parentTrans, @extSource, @browserInfo)");
+                       .Append("@extReference, @parentTrans, @extSource, @browserInfo); ")
+                       .Append("SELECT SCOPE_IDENTITY() AS IPK");
 
                     SqlParameter param = new SqlParameter();
                     param.ParameterName = "@portalID";
@@ -152,8 +153,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     insCommand.Connection = sqlConnection;
                     sqlCommand.Connection = sqlConnection;
                     sqlAdapter.InsertCommand = insCommand;
-                    sqlAdapter.InsertCommand.ExecuteNonQuery();
-                    sqlCommand.CommandText = "SELECT SCOPE_IDENTITY() AS IPK";
+                    // SCOPE_IDENTITY() answers only in the insert's own batch, so the insert gives the key.
+                    sqlAdapter.SelectCommand = sqlAdapter.InsertCommand;
                     ds.Clear();
                     sqlAdapter.Fill(ds);
                     sqlConnection.Close();

@@ -2,8 +2,10 @@
 -- database of the stand-in server. SYSDATE, seq.NEXTVAL and CURRVAL, TOP, ROWNUM and CONVERT are translated by
 -- the providers instead (stubs/PgProvider.cs). Safe to run again.
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp LANGUAGE sql AS 'SELECT LOCALTIMESTAMP::timestamp';
--- The key the session's last insert drew.
-CREATE OR REPLACE FUNCTION scope_identity() RETURNS bigint LANGUAGE sql AS 'SELECT lastval()';
+-- The key that the batch's own insert drew, as SQL Server gives it: a batch runs here as one transaction, and
+-- one that wrote nothing, such as a later batch, gets NULL.
+CREATE OR REPLACE FUNCTION scope_identity() RETURNS bigint LANGUAGE sql AS
+  'SELECT CASE WHEN txid_current_if_assigned() IS NOT NULL THEN lastval() END';
 CREATE OR REPLACE FUNCTION year(d timestamp) RETURNS integer LANGUAGE sql AS 'SELECT EXTRACT(YEAR FROM d)::integer';
 CREATE OR REPLACE FUNCTION month(d timestamp) RETURNS integer LANGUAGE sql AS 'SELECT EXTRACT(MONTH FROM d)::integer';
 CREATE OR REPLACE FUNCTION charindex(find text, search text) RETURNS integer LANGUAGE sql AS 'SELECT strpos(search, find)';

@@ -70,11 +70,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             if (!allowInsertion) {
                 DataSet ds = new DataSet();
                 SqlDataAdapter sqlAdapter = new SqlDataAdapter();
-                SqlCommand sqlCommand = new SqlCommand();
                 SqlCommand insCommand = new SqlCommand();
                 SqlConnection sqlConnection = new SqlConnection();
                 try {
-                    sqlAdapter.SelectCommand = sqlCommand;
                     sqlConnection.ConnectionString = System.Configuration.ConfigurationManager.AppSettings["SqlConnectString"].ToString();
                     sqlConnection.Open();
 
@@ -151,7 +149,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     insCommand.Parameters.Add(param);
                     insCommand.CommandText = insertStatement.ToString();
                     insCommand.Connection = sqlConnection;
-                    sqlCommand.Connection = sqlConnection;
                     sqlAdapter.InsertCommand = insCommand;
                     // SCOPE_IDENTITY() answers only in the insert's own batch, so the insert gives the key.
                     sqlAdapter.SelectCommand = sqlAdapter.InsertCommand;

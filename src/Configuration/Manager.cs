@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
 
-using NLog;
-
 namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
 {
     /// <summary>
@@ -60,10 +58,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
 
             if (String.IsNullOrEmpty(defaultCollectionMode))
             {
-                if (String.IsNullOrEmpty(defaultCollectionMode))
-                {
-                    defaultCollectionMode = DEFAULT_COLLECTION_MODE;
-                }
+                defaultCollectionMode = DEFAULT_COLLECTION_MODE;
             }
 
             return defaultCollectionMode;
@@ -104,7 +99,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
 
             if (String.IsNullOrEmpty(collectionMode))
             {
-                collectionMode = "8";
+                collectionMode = DEFAULT_COLLECTION_MODE;
             }
 
             return collectionMode;
@@ -228,23 +223,23 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
             // key.
             String coKey = "pus_account_type_co";
             String reKey = "pus_account_type_re";
-            String paymentusAccountType = "";
+            String accountTypeKey = "";
 
             if (String.IsNullOrEmpty(CISAccountType))
             {
-                paymentusAccountType = coKey;
+                accountTypeKey = coKey;
             }
             else if ( CISAccountType.ToUpper().Equals("RE") )
             {
-                paymentusAccountType = reKey;
+                accountTypeKey = reKey;
             }
             else
             {
-                paymentusAccountType = coKey;
+                accountTypeKey = coKey;
             }
 
             // No default here: if the chosen key is missing, null is returned to the caller.
-            return GetAppSetting(paymentusAccountType);
+            return GetAppSetting(accountTypeKey);
         }
 
 
@@ -411,8 +406,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
         public static String GetCISInfinityPortalId()
         {
             // No default: returns null when the key is absent and "" when it is empty.
-            String portalId = GetAppSetting(CIS_INFINITY_PORTAL_KEY);
-            return portalId;
+            return GetAppSetting(CIS_INFINITY_PORTAL_KEY);
         }
         #endregion
 
@@ -437,8 +431,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.Configuration
         {
             // AppSettings returns null for a missing key; every caller treats that as "not
             // configured".
-            String value = ConfigurationManager.AppSettings[key];
-            return value;
+            return ConfigurationManager.AppSettings[key];
         }
         #endregion private methods
     }

@@ -45,13 +45,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
         /// <returns>encoded string with checksum</returns>
         public string EncryptValue(string value, string key)
         {
-            using MACTripleDES C = new MACTripleDES();
-            using MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
+            using MACTripleDES mac = new MACTripleDES();
+            using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
-            C.Key = MA.ComputeHash(Encoding.UTF8.GetBytes(key));
+            mac.Key = md5.ComputeHash(Encoding.UTF8.GetBytes(key));
 
-            return Convert.ToBase64String((Encoding.UTF8.GetBytes(value))) + SEPARATOR
-                + Convert.ToBase64String(C.ComputeHash((Encoding.UTF8.GetBytes(value))));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(value)) + SEPARATOR
+                + Convert.ToBase64String(mac.ComputeHash(Encoding.UTF8.GetBytes(value)));
         }
 
         /// <summary>
@@ -69,18 +69,18 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             char[] Separator = {SEPARATOR};
 
-            using MACTripleDES C = new MACTripleDES();
-            using MD5CryptoServiceProvider MA = new MD5CryptoServiceProvider();
+            using MACTripleDES mac = new MACTripleDES();
+            using MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
 
             //// hack due to TripleDESCryptoServiceProvider requirement
                 //// the key must by at least 16 chars long
-            C.Key = MA.ComputeHash(Encoding.UTF8.GetBytes(key));
+            mac.Key = md5.ComputeHash(Encoding.UTF8.GetBytes(key));
 
             try
             {
                 Result = Encoding.UTF8.GetString(Convert.FromBase64String(value.Split(Separator)[0]));
                 CheckSum = Convert.FromBase64String(value.Split(Separator)[1]);
-                CalculatedCheckSum = C.ComputeHash((Encoding.UTF8.GetBytes(Result)));
+                CalculatedCheckSum = mac.ComputeHash(Encoding.UTF8.GetBytes(Result));
 
                 if (!CryptographicOperations.FixedTimeEquals(CheckSum, CalculatedCheckSum))
                 {

@@ -19,7 +19,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
         public int Iteration;
         public string Vector;
         public bool IsFilled;
-    };
+    }
 
     public struct CustomerAccountPayment
     {

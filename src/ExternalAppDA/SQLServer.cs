@@ -254,14 +254,14 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                         lstPaymentData.Add(tempCusAccAmt);
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     //Fail to get data from the CUSTOMERACCOUNTAMOUNT table
-                    string message1 = "ExternalAppDASQL::InsertUTL045_v3:Failed retrieving data from CUSTOMERACCOUNTAMOUNT table. Exception -" + exception1.ToString();
-                    DataUtilities.WriteLog(message1, TraceEventType.Error, "Error");
+                    string message = "ExternalAppDASQL::InsertUTL045_v3:Failed retrieving data from CUSTOMERACCOUNTAMOUNT table. Exception -" + exception.ToString();
+                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
 
                     // Jira 8413: send an email if process to insert in UTL045 fail
-                    if (isSendEmail) SendAlertEmail(message1);
+                    if (isSendEmail) SendAlertEmail(message);
                 }
 
                 // calculate the sum of the payment amount
@@ -375,13 +375,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 {
                                     db.ExecuteStoredProcedure("spGetCounter", parameters);
                                 }
-                                catch (Exception exception2)
+                                catch (Exception exception)
                                 {
-                                    string message2 = "ExternalAppDASQL::InsertUTL045_v3:Failed Executing spGetCounter stored procedure in PaymentQue database. Exception -" + exception2.ToString();
-                                    DataUtilities.WriteLog(message2, TraceEventType.Error, "Error");
+                                    string message = "ExternalAppDASQL::InsertUTL045_v3:Failed Executing spGetCounter stored procedure in PaymentQue database. Exception -" + exception.ToString();
+                                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
 
                                     // Jira 8413: send an email if process to insert in UTL045 fail
-                                    if (isSendEmail) SendAlertEmail(message2);
+                                    if (isSendEmail) SendAlertEmail(message);
                                 }
 
 
@@ -490,14 +490,14 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                     db.Insert(DataUtilities.SQLParse(query.ToString(), schema), parameters);
                                     isAddedIntoUTL045 = true;
                                 }
-                                catch (Exception exception5)
+                                catch (Exception exception)
                                 {
-                                    string message5 = "ExternalAppDASQL::InsertUTL045_v3:Failed inserting record into UTL045. (Inside the attempts loop) Exception -" + exception5.ToString();
-                                    DataUtilities.WriteLog(message5, TraceEventType.Error, "Error");
+                                    string message = "ExternalAppDASQL::InsertUTL045_v3:Failed inserting record into UTL045. (Inside the attempts loop) Exception -" + exception.ToString();
+                                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                                     isAddedIntoUTL045 = false;
 
                                     // Jira 8413: send an email if process to insert in UTL045 fail
-                                    if (isSendEmail) SendAlertEmail(message5);
+                                    if (isSendEmail) SendAlertEmail(message);
                                 }
                                 finally
                                 {
@@ -513,21 +513,21 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
                                 #endregion
                             }
-                            catch (Exception exception3)
+                            catch (Exception exception)
                             {
-                                string message4 = "ExternalAppDA::InsertUTL045_v3: Failed converting data to proper type:DataType Exception (Inside the attempts loop) Exception -" + exception3.ToString();
-                                DataUtilities.WriteLog(message4, TraceEventType.Error, "Error");
+                                string message = "ExternalAppDA::InsertUTL045_v3: Failed converting data to proper type:DataType Exception (Inside the attempts loop) Exception -" + exception.ToString();
+                                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
 
                                 // Jira 8413: send an email if process to insert in UTL045 fail
-                                if (isSendEmail) SendAlertEmail(message4);
+                                if (isSendEmail) SendAlertEmail(message);
                             }
                             finally
                             {
                             }
 
                             // test if our integration insertion works fine.
-                            bool haveBeenSuccesfullyInserted = ExistInUTL045(payData.Customer, payData.Account, TransCode, sumAmount, extRef);
-                            if (!haveBeenSuccesfullyInserted)
+                            bool haveBeenSuccessfullyInserted = ExistInUTL045(payData.Customer, payData.Account, TransCode, sumAmount, extRef);
+                            if (!haveBeenSuccessfullyInserted)
                             {
                                 StringBuilder sbParameters = new StringBuilder()
                                         .AppendFormat("Customer ({0})", payData.Customer)
@@ -536,13 +536,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                         .AppendFormat(", Amount ({0})", sumAmount)
                                         .AppendFormat(", ExtReference ({0})", extRef);
                                 DataUtilities.WriteLog("ExternalAppDASQL::Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")", TraceEventType.Error, "Error");
-                                string message6 = "Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")";
+                                string message = "Failed inserting record into UTL045. Parameters: " + sbParameters.ToString() + " (Tried: " + (i + 1) + ")";
 
                                 // The last attempt failed too: the payment is not posted, and the outer catch reports it
-                                if (i + 1 == NumberOfAttemptsToUTL045) throw new Exception(message6);
+                                if (i + 1 == NumberOfAttemptsToUTL045) throw new Exception(message);
 
                                 // Jira 8413: send an email if process to insert in UTL045 fail
-                                if (isSendEmail) SendAlertEmail(message6);
+                                if (isSendEmail) SendAlertEmail(message);
 
                             }
                             else
@@ -782,8 +782,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                             }
 
                             // test if our integration insertion works fine.
-                            bool haveBeenSuccesfullyInserted = ExistInUTL045(payData.Customer, payData.Account, TransCode, sumAmount, extRef);
-                            if (!haveBeenSuccesfullyInserted)
+                            bool haveBeenSuccessfullyInserted = ExistInUTL045(payData.Customer, payData.Account, TransCode, sumAmount, extRef);
+                            if (!haveBeenSuccessfullyInserted)
                             {
                                 StringBuilder sbParameters = new StringBuilder()
                                         .AppendFormat("Customer ({0})", payData.Customer)
@@ -875,7 +875,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetUTL045Recs parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
 
-            DataSet xDstTemp = new DataSet();
+            DataSet rtn = new DataSet();
 
             try
             {
@@ -902,14 +902,14 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 param.Value = MaxDate;
                 parameters.Add(param);
 
-                xDstTemp = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
             }
             catch (Exception exc)
             {
                 DataUtilities.WriteLog("GetUTL045Recs Exception: " + exc.Message.ToString(), TraceEventType.Error, "Error");
             }
 
-            return xDstTemp;
+            return rtn;
         }
 
         int IExternalAppDA.GetUTL045Counter()
@@ -1038,7 +1038,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             finally
             {
-                if (!(CheckConnection == null) && CheckConnection.State == System.Data.ConnectionState.Open)
+                if (CheckConnection != null && CheckConnection.State == System.Data.ConnectionState.Open)
                 {
                     CheckConnection.Close();
                 }
@@ -1158,16 +1158,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             // Get connection information CIS
             ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(PortalID);
 
-            StringBuilder query = new StringBuilder();
-
-            byte createNewVersion = 0;
-
-            string sFieldList = "";
-            string sValueList = "";
+            byte rtnValue = 0;
 
             SqlConnection CheckConnection = new SqlConnection(CISConfig.ConnectionString);
 
-            SqlCommand cmdCounterTemp = new SqlCommand("PaymentAction");
+            SqlCommand cmdPaymentAction = new SqlCommand("PaymentAction");
             SqlParameter paramTemp = null;
             paramTemp = new SqlParameter();
             paramTemp.ParameterName = "@customer";
@@ -1175,33 +1170,33 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             paramTemp.Direction = System.Data.ParameterDirection.Input;
             paramTemp.Size = 15;
             paramTemp.Value = CustomerNumber;
-            cmdCounterTemp.Parameters.Add(paramTemp);
+            cmdPaymentAction.Parameters.Add(paramTemp);
             paramTemp = new SqlParameter();
             paramTemp.ParameterName = "@account";
             paramTemp.DbType = System.Data.DbType.String;
             paramTemp.Direction = System.Data.ParameterDirection.Input;
             paramTemp.Size = 15;
             paramTemp.Value = AccountNumber;
-            cmdCounterTemp.Parameters.Add(paramTemp);
+            cmdPaymentAction.Parameters.Add(paramTemp);
             paramTemp = new SqlParameter();
             paramTemp.ParameterName = "@transcode";
             paramTemp.DbType = System.Data.DbType.String;
             paramTemp.Direction = System.Data.ParameterDirection.Input;
             paramTemp.Size = 4;
             paramTemp.Value = TransCode;
-            cmdCounterTemp.Parameters.Add(paramTemp);
+            cmdPaymentAction.Parameters.Add(paramTemp);
             paramTemp = new SqlParameter();
             paramTemp.ParameterName = "@amount";
             paramTemp.DbType = System.Data.DbType.Decimal;
             paramTemp.Value = Amount;
-            cmdCounterTemp.Parameters.Add(paramTemp);
+            cmdPaymentAction.Parameters.Add(paramTemp);
             paramTemp = new SqlParameter();
             paramTemp.ParameterName = "@arrangements";
             paramTemp.DbType = System.Data.DbType.Byte;
             paramTemp.Direction = System.Data.ParameterDirection.Input;
             paramTemp.Size = 1;
             paramTemp.Value = 0;
-            cmdCounterTemp.Parameters.Add(paramTemp);
+            cmdPaymentAction.Parameters.Add(paramTemp);
 
 
             SqlParameter param_value_temp = new SqlParameter();
@@ -1210,31 +1205,30 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             param_value_temp.Direction = System.Data.ParameterDirection.Output;
             param_value_temp.Size = 1;
             param_value_temp.Value = 0;
-            cmdCounterTemp.Parameters.Add(param_value_temp);
+            cmdPaymentAction.Parameters.Add(param_value_temp);
 
 
             // Make execution
-            cmdCounterTemp.CommandType = CommandType.StoredProcedure;
-            cmdCounterTemp.Connection = CheckConnection;
+            cmdPaymentAction.CommandType = CommandType.StoredProcedure;
+            cmdPaymentAction.Connection = CheckConnection;
 
             try
             {
                 CheckConnection.Open();
 
                 // Run stored procedure
-                cmdCounterTemp.ExecuteScalar();
+                cmdPaymentAction.ExecuteScalar();
 
                 // Get return value
-                createNewVersion = System.Convert.ToByte(param_value_temp.Value.ToString());
+                rtnValue = System.Convert.ToByte(param_value_temp.Value.ToString());
             }
             catch (Exception exc)
             {
-                string methodName = "InsertUTL045_PaymentAction Exception -" + exc.ToString();
                 DataUtilities.WriteLog("Error In Payment Account:: " + exc.Message, TraceEventType.Error, "Error");
             }
             finally
             {
-                if (!(CheckConnection == null) && CheckConnection.State == System.Data.ConnectionState.Open)
+                if (CheckConnection != null && CheckConnection.State == System.Data.ConnectionState.Open)
                 {
                     CheckConnection.Close();
                 }
@@ -1292,12 +1286,12 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 catch (Exception exc)
                 {
-                    string methodName = "InsertUTL045_V3_NoPayAuthorizer Get UTL045PK Exception -" + exc.ToString();
-                    DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                    string message = "InsertUTL045_V3_NoPayAuthorizer Get UTL045PK Exception -" + exc.ToString();
+                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 }
                 finally
                 {
-                    if (!(CheckConnection == null) && CheckConnection.State == System.Data.ConnectionState.Open) CheckConnection.Close();
+                    if (CheckConnection != null && CheckConnection.State == System.Data.ConnectionState.Open) CheckConnection.Close();
                 }
 
 
@@ -1316,12 +1310,12 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 catch (Exception exc)
                 {
-                    string methodName = "InsertUTL045_V3_NoPayAuthorizer Get UTL145PK Exception -" + exc.ToString();
-                    DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                    string message = "InsertUTL045_V3_NoPayAuthorizer Get UTL145PK Exception -" + exc.ToString();
+                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 }
                 finally
                 {
-                    if (!(CheckConnection == null) && CheckConnection.State == System.Data.ConnectionState.Open) CheckConnection.Close();
+                    if (CheckConnection != null && CheckConnection.State == System.Data.ConnectionState.Open) CheckConnection.Close();
                 }
 
                 try
@@ -1430,8 +1424,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 catch (Exception exc)
                 {
-                    string methodName = "InsertUTL045_V3_NoPayAuthorizer Exception -" + exc.ToString();
-                    DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                    string message = "InsertUTL045_V3_NoPayAuthorizer Exception -" + exc.ToString();
+                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 }
             }
             else
@@ -1564,7 +1558,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         {
             DataUtilities.WriteLog("SqlServerCISInfo::GetDonationTransCode parameters: There is no parameters. ", TraceEventType.Information, "Information");
 
-            DataSet xrwAmount = new DataSet();
+            DataSet retSet = new DataSet();
             StringBuilder query = new StringBuilder();
             List<DbParameter> parameters = new List<DbParameter>();
 
@@ -1574,18 +1568,18 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 query.Append("FROM CISDATA!CON144 ");
                 query.Append("INNER JOIN CISDATA!GLE001 ON CON144.C_DEBITTRANSCODE = GLE001.C_TRANSCODE ");
                 query.Append("WHERE GETDATE() BETWEEN D_STARTDATE AND D_ENDDATE");
-                xrwAmount = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                retSet = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
             }
             catch (Exception exception)
             {
-                string methodName = "GetDonationTransCode Exception -" + exception.ToString();
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "GetDonationTransCode Exception -" + exception.ToString();
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
             finally
             {
                 query = null;
             }
-            return xrwAmount;
+            return retSet;
 
         }
 
@@ -1593,7 +1587,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         {
 
             SYS001Info retDetail = new SYS001Info();
-            retDetail = new SYS001Info();
             DataTable dTable = null;
             StringBuilder query = new StringBuilder();
             string sql;
@@ -1609,8 +1602,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "GetSys001Info_V3 Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "GetSys001Info_V3 Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
             finally
             {
@@ -1633,8 +1626,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "GetSys001Info_V3 Error reading data - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "GetSys001Info_V3 Error reading data - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 retDetail.IsFilled = false;
             }
 
@@ -1649,7 +1642,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetLastPaymentFromUTL045 parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
-            DataSet xrwDescription = new DataSet();
+            DataSet rtn = new DataSet();
             StringBuilder query = new StringBuilder();
 
             try
@@ -1690,7 +1683,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 param.Value = account;
                 parameters.Add(param);
 
-                xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
             }
             catch (Exception exc)
             {
@@ -1701,7 +1694,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 query = null;
             }
 
-            return xrwDescription;
+            return rtn;
 
         }
 
@@ -1723,8 +1716,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "IsRc4Encrypted Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "IsRc4Encrypted Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
 
             if (dTable != null && dTable.Rows.Count > 0)
@@ -1735,8 +1728,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 }
                 catch (Exception exc)
                 {
-                    string methodName = "IsRc4Encrypted Error reading data - " + exc.Message;
-                    DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                    string message = "IsRc4Encrypted Error reading data - " + exc.Message;
+                    DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 }
                 finally
                 {
@@ -1768,11 +1761,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetAccountType parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
-            DataSet xrwDescription = new DataSet();
-            StringBuilder query = new StringBuilder();
             List<DbParameter> parameters = new List<DbParameter>();
 
-            string desResult = "";
+            string accountType = "";
 
             try
             {
@@ -1795,22 +1786,20 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 param.DbType = System.Data.DbType.String;
                 param.Direction = System.Data.ParameterDirection.Output;
                 parameters.Add(param);
-                int affected = 0;
-                affected = db.ExecuteStoredProcedure("AccountType", parameters);
-                desResult = parameters[2].Value.ToString();
+                db.ExecuteStoredProcedure("AccountType", parameters);
+                accountType = parameters[2].Value.ToString();
             }
             catch (Exception exc)
             {
-                string methodName = "SQLServer : IExternalAppDA::GetAccountType Exception -" + exc.ToString();
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "SQLServer : IExternalAppDA::GetAccountType Exception -" + exc.ToString();
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
             finally
             {
                 parameters = null;
-                query = null;
             }
 
-            return desResult;
+            return accountType;
         }
 
         private bool ExistInUTL045(string customerNum, string accountNum, string transCode, double amount, string extReference)
@@ -1907,8 +1896,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "ExistInUTL045 Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "ExistInUTL045 Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
                 throw;
             }
 
@@ -1964,8 +1953,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "ExistInUTL145 Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "ExistInUTL145 Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
 
             return exist;
@@ -1981,7 +1970,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetLastPaymentFromBIF956 parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
-            DataSet xrwDescription = new DataSet();
+            DataSet rtn = new DataSet();
             StringBuilder query = new StringBuilder();
 
             try
@@ -2038,9 +2027,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 parameters.Add(param);
 
                 // Ticket#17642 Se modifica query para que busque en cierras reversas también
-                xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
 
-                if (xrwDescription.Tables[0].Rows.Count == 0)
+                if (rtn.Tables[0].Rows.Count == 0)
                 {
                     // Busca en Cierre reverso
                     query.Replace("I_PARENTTR = 0", "I_PARENTTR <> 0");
@@ -2060,7 +2049,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     param.Value = account;
                     parameters.Add(param);
 
-                    xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                    rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
                 }
             }
             catch (Exception exc)
@@ -2072,7 +2061,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 query = null;
             }
 
-            return xrwDescription;
+            return rtn;
         }
 
         DataSet IExternalAppDA.GetLastPaymentFromBIF956_Filtered(int portalID, string customer, string account, string transactionsFiltered)
@@ -2087,7 +2076,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetLastPaymentFromBIF956_Filtered parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
-            DataSet xrwDescription = new DataSet();
+            DataSet rtn = new DataSet();
             StringBuilder query = new StringBuilder();
 
             ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(portalID);
@@ -2152,8 +2141,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 param.Value = transactionsFiltered;
                 parameters.Add(param);
 
-                xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
-                if (xrwDescription.Tables[0].Rows.Count == 0)
+                rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                if (rtn.Tables[0].Rows.Count == 0)
                 {
                     // Ticket#17642 Se modifica query para que busque en cierras reversas también
                     query.Replace("I_PARENTTR = 0", "I_PARENTTR <> 0");
@@ -2179,7 +2168,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     param.Value = transactionsFiltered;
                     parameters.Add(param);
 
-                    xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                    rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
                 }
             }
             catch (Exception exc)
@@ -2191,7 +2180,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 query = null;
             }
 
-            return xrwDescription;
+            return rtn;
         }
 
         System.Data.DataSet IExternalAppDA.GetLastPaymentPKFromUTL045(string customer, string account)
@@ -2202,7 +2191,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
             DataUtilities.WriteLog("SQLServer : IExternalAppDA::GetLastPaymentPKFromUTL045 parameters: " + sbParameters.ToString(), TraceEventType.Information, "Information");
 
-            DataSet xrwDescription = new DataSet();
+            DataSet rtn = new DataSet();
             StringBuilder query = new StringBuilder();
 
             try
@@ -2231,7 +2220,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 param.Value = account;
                 parameters.Add(param);
 
-                xrwDescription = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
+                rtn = db.GetDataSet(DataUtilities.SQLParse(query.ToString(), schema), parameters);
             }
             catch (Exception exc)
             {
@@ -2242,7 +2231,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 query = null;
             }
 
-            return xrwDescription;
+            return rtn;
         }
 
         bool IExternalAppDA.ExistInUTL045(string customerNum, string accountNum, string transCode, double amount, string extReference)
@@ -2335,8 +2324,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "ExistInUTL045 Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "ExistInUTL045 Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
 
             return exist;
@@ -2401,8 +2390,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception exc)
             {
-                string methodName = "ExistDownPaymentInUTL045 Error querying the database - " + exc.Message;
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "ExistDownPaymentInUTL045 Error querying the database - " + exc.Message;
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
 
             return exist;
@@ -2439,8 +2428,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (System.Exception exception)
             {
-                string methodName = "GetCCConvenienceFee Exception -" + exception.ToString();
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "GetCCConvenienceFee Exception -" + exception.ToString();
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
             finally
             {
@@ -2482,8 +2471,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (System.Exception exception)
             {
-                string methodName = "GetTransCodeForCCConvenienceFee Exception -" + exception.ToString();
-                DataUtilities.WriteLog(methodName, TraceEventType.Error, "Error");
+                string message = "GetTransCodeForCCConvenienceFee Exception -" + exception.ToString();
+                DataUtilities.WriteLog(message, TraceEventType.Error, "Error");
             }
             finally
             {

@@ -420,7 +420,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 			
                 // If spGetCounter fails, the error is logged and the insert still goes ahead with
                 // key 0.
-                double tmpPK2 = 0;
+                double utl045pk = 0;
 				objCommand.CommandType = CommandType.StoredProcedure;
 				objCommand.Connection = con;
 
@@ -430,7 +430,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     objCommand.ExecuteScalar(); 
                     // The output value arrives as a decimal and is passed through text to a
                     // double. I_UTL045PK is bound as Double below.
-                    tmpPK2 = System.Convert.ToDouble(objParam.Value.ToString());
+                    utl045pk = System.Convert.ToDouble(objParam.Value.ToString());
                 }
                 catch (Exception ex)
                 {
@@ -537,7 +537,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 oracleParameter = new OracleParameter();
                                 oracleParameter.ParameterName = ":I_UTL045PK";
                                 oracleParameter.OracleType = OracleType.Double;
-                                oracleParameter.Value = tmpPK2;
+                                oracleParameter.Value = utl045pk;
                                 parameters.Add(oracleParameter);
 
                                 oracleParameter = new OracleParameter();
@@ -592,11 +592,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 DataUtilities.WriteLog("ExternalAppDAOracle::Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")",
                                     System.Diagnostics.TraceEventType.Error, "Error");
 
-                                string logString2 = "Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")";
+                                string msg = "Failed inserting record into UTL045. Parameters: " + logString.ToString() + " (Tried: " + (i + 1) + ")";
                                 if (i + 1 == numTimes)
-                                    throw new Exception(logString2);
+                                    throw new Exception(msg);
                                 if (useEmail)
-                                    SendAlertEmail(logString2);
+                                    SendAlertEmail(msg);
                             }
                         }
                     }
@@ -628,7 +628,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 				DateTime PaymentDate, bool isExtraPayAddedInBill, bool isExtraPayNoBill)
         {
             StringBuilder sqlCommand = new StringBuilder();
-            double tmpPK2 = 0;
+            double utl045pk = 0;
             string sqlColumns = string.Empty;
             string sqlValues = string.Empty;
 
@@ -668,7 +668,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             {
                 con.Open();
                 objCommand.ExecuteScalar();
-                tmpPK2 = System.Convert.ToDouble(objParam2.Value.ToString());
+                utl045pk = System.Convert.ToDouble(objParam2.Value.ToString());
             }
             catch (Exception ex)
             {
@@ -771,7 +771,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             oracleParameter = new OracleParameter();
             oracleParameter.ParameterName = ":I_UTL045PK";
             oracleParameter.OracleType = OracleType.Double;
-            oracleParameter.Value = tmpPK2;
+            oracleParameter.Value = utl045pk;
             parameters.Add(oracleParameter);
 
             oracleParameter = new OracleParameter();
@@ -815,10 +815,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
         {
             ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(PortalID);
 
-            StringBuilder logData = new StringBuilder();
             byte rtnVal = 0;
-            string sqlCommand = string.Empty;
-            string sqlCommand2 = string.Empty;
 
             OracleConnection con = new OracleConnection(CISConfig.ConnectionString);
             OracleCommand objCommand = new OracleCommand("PaymentAction");
@@ -886,7 +883,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             }
             catch (Exception ex)
             {
-                string msg = "InsertUTL045_PaymentAction Exception -" + ex.ToString();
                 DataUtilities.WriteLog("Error In Payment Account:: " + ex.Message, System.Diagnostics.TraceEventType.Error, "Error");
             }
             finally
@@ -1004,7 +1000,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                                 sql.Append(sqlValues);
 
                                 OracleConnection con = new OracleConnection(CISConfig.ConnectionString);
-                                OracleParameter objParam = null;
 
                                 List<System.Data.Common.DbParameter> parameters = new List<System.Data.Common.DbParameter>();
 
@@ -1220,12 +1215,12 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
 
                 try
                 {
-                    String commandstr = CISConfig.AppVersion;
-                    if (commandstr != null)
+                    String appVersion = CISConfig.AppVersion;
+                    if (appVersion != null)
                     {
                         // For an AppVersion other than "2", "3" or "4", the column lists stay
                         // empty. The second switch then inserts nothing and returns false.
-                        switch (commandstr)
+                        switch (appVersion)
                         {
                             case "2":
                             case "3":
@@ -1307,10 +1302,10 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                     oracleParameter.Value = payProvider;
                     parameters.Add(oracleParameter);
 
-                    commandstr = CISConfig.AppVersion;
-                    if (commandstr != null)
+                    appVersion = CISConfig.AppVersion;
+                    if (appVersion != null)
                     {
-                        switch (commandstr)
+                        switch (appVersion)
                         {
                             case "2":
                             case "3":
@@ -1550,7 +1545,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             StringBuilder parameters = new StringBuilder()
                     .AppendFormat("pk ({0})", pk)
                     .AppendFormat(", processed ({0})", processed)
-                    .AppendFormat(", description ({0})", description); ;
+                    .AppendFormat(", description ({0})", description);
             DataUtilities.WriteLog("Oracle::UpdateUTL045 parameters: " + parameters.ToString(),
                 System.Diagnostics.TraceEventType.Information, "Information");
 
@@ -1953,8 +1948,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             DataUtilities.WriteLog("Oracle : IExternalAppDA::GetAccountType parameters: " + parameters.ToString(),
                 System.Diagnostics.TraceEventType.Information, "Information");
 
-            DataSet rtn = new DataSet();
-            StringBuilder sql = new StringBuilder();
             List<System.Data.Common.DbParameter> parms = new List<System.Data.Common.DbParameter>();
             string accountType = "";
             try
@@ -1984,8 +1977,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 objParam.Direction = ParameterDirection.Output;
                 parms.Add(objParam);
 
-                int ret = 0;
-                ret = db.ExecuteStoredProcedure("AccountType", parms);
+                db.ExecuteStoredProcedure("AccountType", parms);
                 // The output is read by position, so the order of the parameters added above must
                 // not change.
                 accountType = parms[2].Value.ToString();
@@ -1998,7 +1990,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             finally
             {
                 parms = null;
-                sql = null;
             }
 
             return accountType;

@@ -1158,7 +1158,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
             // Get connection information CIS
             ExternalConnectionInfo CISConfig = DataUtilities.GetExternalConnectionInfo(PortalID);
 
-            byte rtnValue = 0;
+            byte rtnVal = 0;
 
             SqlConnection CheckConnection = new SqlConnection(CISConfig.ConnectionString);
 
@@ -1220,7 +1220,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA
                 cmdPaymentAction.ExecuteScalar();
 
                 // Get return value
-                rtnValue = System.Convert.ToByte(param_value_temp.Value.ToString());
+                rtnVal = System.Convert.ToByte(param_value_temp.Value.ToString());
             }
             catch (Exception exc)
             {

@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Text;
 using Advanced.Cryptography;
 using Advanced.DataProvider.Db;
-using CISEncrypt;
 
 namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
 {
@@ -308,13 +307,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
             DataSet ds = new DataSet();
             try
             {
-                StringBuilder sb2 = new StringBuilder();
-                sb2.Append("SELECT Y_AMOUNT ");
-                sb2.Append("FROM PAY006 ");
+                StringBuilder qSb = new StringBuilder();
+                qSb.Append("SELECT Y_AMOUNT ");
+                qSb.Append("FROM PAY006 ");
                 // A row counts as a duplicate only when customer, account and amount all match.
                 // The extra condition below depends on whether an external reference is present.
-                sb2.Append("WHERE C_CUSTOMER = :customerNum AND C_ACCOUNT = :accountNum ");
-                sb2.Append("AND Y_AMOUNT = :amount ");             
+                qSb.Append("WHERE C_CUSTOMER = :customerNum AND C_ACCOUNT = :accountNum ");
+                qSb.Append("AND Y_AMOUNT = :amount ");             
 
                 List<DbParameter> dbParams = new List<DbParameter>();
                 OracleParameter param = null;
@@ -338,7 +337,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                 // A reference that is neither null nor blank selects the reference branch.
                 if (extReference != null && extReference.Trim() != "")
                 {
-                    sb2.Append("AND C_EXTREFERENCE = :extReference ");
+                    qSb.Append("AND C_EXTREFERENCE = :extReference ");
                     param = new OracleParameter();
                     param.ParameterName = ":extReference";
                     param.OracleType = OracleType.Char;
@@ -350,9 +349,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                     // Without a reference, a row is only a duplicate if it has no reference either
                     // and falls inside a short time window. Identical payments made later are
                     // still accepted.
-                    sb2.Append("AND C_EXTREFERENCE IS NULL ");
+                    qSb.Append("AND C_EXTREFERENCE IS NULL ");
                     
-                    sb2.Append("AND T_DATETIME BETWEEN :MinDate AND :MaxDate ");
+                    qSb.Append("AND T_DATETIME BETWEEN :MinDate AND :MaxDate ");
                     // The window runs from 10 minutes before to 5 minutes after the web server's
                     // clock. At 12:00 it is 11:50 to 12:05, matched against T_DATETIME. Any clock
                     // skew between the web server and the database shifts this window.
@@ -369,7 +368,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA
                     param.Value = maxdt;
                     dbParams.Add(param);
                 }
-                ds = db.GetDataSet(DataUtilities.SQLParse(sb2.ToString(), schema), dbParams);
+                ds = db.GetDataSet(DataUtilities.SQLParse(qSb.ToString(), schema), dbParams);
 
                 // Any matching row counts as a duplicate. The amount value itself is not
                 // inspected.

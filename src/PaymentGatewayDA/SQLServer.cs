@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Data.Common;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Advanced.DataLibrary;
 using Advanced.DataProvider.Db;
 using Advanced.Cryptography;
 
@@ -65,9 +64,9 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 .AppendFormat(", ExtSource ({0})", ExtSource);
             DataUtilities.WriteLog("SQLServer : IPaymentGatewayDA::CreateLogEntry parameters: " + sb.ToString(), TraceEventType.Information, "Information");
             
-            bool allowInsertion = ExistInPAY006(CustomerNumber, AccountNumber, dblAmount, ExtReference);
+            bool isDuplicate = ExistInPAY006(CustomerNumber, AccountNumber, dblAmount, ExtReference);
 
-            if (!allowInsertion) {
+            if (!isDuplicate) {
                 DataSet ds = new DataSet();
                 SqlDataAdapter sqlAdapter = new SqlDataAdapter();
                 SqlCommand insCommand = new SqlCommand();
@@ -261,8 +260,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                                      .AppendFormat("PortalID ({0})", PortalID);
             DataUtilities.WriteLog("SQLServer : IPaymentGatewayDA::GetCSIOrganizationID parameters: " + sbParams.ToString(), TraceEventType.Information, "Information");
 
-            object os = null;
-            int noEncryption = -1;
+            object scalar = null;
+            int defaultOrgID = -1;
             int CSIOrganizationID = -1;
             List<DbParameter> parms = new List<DbParameter>();
             StringBuilder sb = new StringBuilder()
@@ -279,14 +278,14 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
 
             Encryptor decryptor = new Encryptor();
             try {
-                os = db.GetScalar(sb.ToString(), parms);
-                if (os == null) CSIOrganizationID = noEncryption;
+                scalar = db.GetScalar(sb.ToString(), parms);
+                if (scalar == null) CSIOrganizationID = defaultOrgID;
                 else {
-                    os = decryptor.DecryptValue(os.ToString());
-                    CSIOrganizationID = Convert.ToInt32(os);
+                    scalar = decryptor.DecryptValue(scalar.ToString());
+                    CSIOrganizationID = Convert.ToInt32(scalar);
                 }
             } catch (Exception ex) {
-                CSIOrganizationID = noEncryption;
+                CSIOrganizationID = defaultOrgID;
                 DataUtilities.WriteLog("SQLServer : IPaymentGatewayDA::GetCSIOrganizationID - Error: " + ex.Message, TraceEventType.Error, "Error");
             }
 
@@ -493,7 +492,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
 
         internal static PaymentHistoryItem? BuildUpdatedCCProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
             PaymentHistoryItem updatedItem = new PaymentHistoryItem();
-            bool doNotSave = true;
+            bool noMatch = true;
             bool updateExisting = false;
 
             string newCCToken = AESEncryption.Decrypt(newItem.CCToken, EncKey, salt, HashAlgorithm.SHA1, iteration, vector, KeySize.KeySize256);
@@ -537,28 +536,28 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                             updatedItem.Info = String.Format("|{0}|{1}|{2}|{3}|", newInfo[0], newInfo[1], newInfo[2], newInfo[3]);
 
                             updateExisting = true;
-                            doNotSave = false;
+                            noMatch = false;
                             break;
                         } else if (eCreated >= cExpDate) {
                             updateExisting = false;
-                            doNotSave = false;
+                            noMatch = false;
                             break;
                         }
                     }
                 }
             }
 
-            if (!(doNotSave || updateExisting)) {
+            if (!(noMatch || updateExisting)) {
                 doNothing = true;
                 return null;
             }
 
-            if (doNotSave && !updateExisting) {
+            if (noMatch && !updateExisting) {
                 doNothing = false;
                 return null;
             }
 
-            if (doNotSave == false && updateExisting == true) {
+            if (noMatch == false && updateExisting == true) {
                 doNothing = false;
                 return updatedItem;
             }
@@ -569,7 +568,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
 
         internal static PaymentHistoryItem? BuildUpdatedECProfile(PaymentHistoryItem newItem, DataTable dtExisting, string EncKey, int iteration, string salt, string vector, ref bool doNothing) {
             PaymentHistoryItem updatedItem = new PaymentHistoryItem();
-            bool doNotSave = true;
+            bool noMatch = true;
             bool updateExisting = false;
 
             string newECToken = AESEncryption.Decrypt(newItem.ECToken, EncKey, salt, HashAlgorithm.SHA1, iteration, vector, KeySize.KeySize256);
@@ -634,11 +633,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                                     updatedItem.Info = String.Format("|{0}|{1}|{2}|", newInfo[0], newInfo[1], newInfo[2]);
 
                                     updateExisting = true;
-                                    doNotSave = false;
+                                    noMatch = false;
                                     break;
                                 } else if (eCreated >= cExpDate) {
                                     updateExisting = false;
-                                    doNotSave = false;
+                                    noMatch = false;
                                     break;
                                 }
                             }
@@ -647,17 +646,17 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 }
             }
 
-            if (!(doNotSave || updateExisting)) {
+            if (!(noMatch || updateExisting)) {
                 doNothing = true;
                 return null;
             }
 
-            if (doNotSave && !updateExisting) {
+            if (noMatch && !updateExisting) {
                 doNothing = false;
                 return null;
             }
 
-            if (doNotSave == false && updateExisting == true) {
+            if (noMatch == false && updateExisting == true) {
                 doNothing = false;
                 return updatedItem;
             }
@@ -1062,7 +1061,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
             DataUtilities.WriteLog("Inside RetrieveECheckProfile: " + sbParams.ToString(), TraceEventType.Information, "Information");
 
             DataTable dt = new DataTable();
-            List<PaymentHistoryItem> itemList = new List<PaymentHistoryItem>();
 
             try {
                 List<DbParameter> parms = new List<DbParameter>();
@@ -1087,7 +1085,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                     ecProfile.ID = ProfileId;
                     ecProfile.Customer = row["CUSTOMER"].ToString();
                     ecProfile.Account = row["ACCOUNT"].ToString();
-                    string info = row["INFO"].ToString();
 
                     string cipherText = row["CK_TOKEN"].ToString();
                     string decToken = AESEncryption.Decrypt(cipherText, sys001Info.EncKey,
@@ -1362,7 +1359,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
                 .Append("( @transactionId, @source, @customer, @account, @amount ) ");
 
             bool success = true;
-            int aux = 0;
+            int inserted = 0;
             
             foreach (CustomerAccountPayment item in items) {
                 List<DbParameter> parms = new List<DbParameter>();
@@ -1399,14 +1396,14 @@ namespace Advanced.WebService.PaymentGateway.DataProvider.PaymentGatewayDA {
 
                 try {
                     dbQueue.Insert(insertStatement.ToString(), parms);
-                    aux++;
+                    inserted++;
                 } catch (Exception ex) {
                     success = false;
                     DataUtilities.WriteLog("SQLServer : InsertPaymentData - Error: " + ex.Message, TraceEventType.Error, "Error");
                     break;
                 }
             }
-            if(!success && aux>0)
+            if(!success && inserted>0)
                 this.ClearPaymentData(ExternalSource, UniqueId);
 
             return success;

@@ -4,8 +4,6 @@ using System.Text;
 using System.Data;
 using System.Data.OleDb;
 using System.Configuration;
-using Advanced.DataLibrary;
-using Advanced.Cryptography;
 using Advanced.WebService.PaymentGateway.DataProvider.ExternalAppDA;
 
 namespace Advanced.WebService.PaymentGateway.DataProvider
@@ -88,12 +86,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             //initiate database objects
             OleDbConnection webConn = new OleDbConnection();
-            OleDbCommand webComm = new OleDbCommand();
+            OleDbCommand webComm = webConn.CreateCommand();
             OleDbDataReader webReader = null;
 
             try
             {
-                webComm = webConn.CreateCommand();
                 webConn.ConnectionString = ConfigurationManager.AppSettings["OleDbConnectString"].ToString();
                 webConn.Open();
                 StringBuilder sb = new StringBuilder();
@@ -503,14 +500,13 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
         {
             // File logging through NLog turns on only when the setting is the text "true", in any
             // letter case. A missing or empty setting leaves it off.
-            bool useErrorLog = string.IsNullOrEmpty(useErrorLogInFile) || useErrorLogInFile.ToLower() != "true" ? false : true;
+            bool useErrorLog = !string.IsNullOrEmpty(useErrorLogInFile) && useErrorLogInFile.ToLower() == "true";
 
             if (useErrorLog)
             {
                 // Only the "Error" category reaches the NLog file. Information, Warning and Trace
                 // messages go only to Enterprise Library.
-                bool logTheError = CategoryName != "Error" ? false : true;
-                if (logTheError)
+                if (CategoryName == "Error")
                     logger.Error(MessageText);
             }
 
@@ -529,7 +525,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             }
             catch (Exception ex)
             {
-                string logAnomoly = ex.Message.ToString();
                 // An exception from Enterprise Library is re-thrown to the caller. Since most
                 // methods here call WriteLog inside their catch blocks, a logging failure can
                 // escape those handlers.
@@ -826,7 +821,7 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
                 OleDbParameter aParm;
 
-                // SQL Server requires SELECT TOP x while %Access% and %Oracle% require SELECT * FROM ( SELECT ....) WHERE ROWNUM <= x
+                // SQL Server requires SELECT TOP x while Access and Oracle require SELECT * FROM ( SELECT ....) WHERE ROWNUM <= x
                 if (ConfigurationManager.AppSettings["DB"] == "SQLSERVER")
                 {
                     query.Append("SELECT TOP 1 I_PAY006PK, C_CUSTOMER, C_ACCOUNT, C_TYPE, T_DATETIME, C_CALLCODE, C_CONTROLCODE, Y_AMOUNT, C_EXTREFERENCE, I_PARENTTRANS, C_EXTSOURCE, C_BROWSERINFO, C_THIRDPARTY, I_PORTALID ");
@@ -852,7 +847,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     query.Append("WHERE ROWNUM <= 1 ");
                 }
 
-                aParm = new OleDbParameter();
                 aParm = new OleDbParameter();
                 aParm.ParameterName = "PortalID";
                 aParm.OleDbType = OleDbType.Double;
@@ -932,7 +926,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
                 OleDbParameter aParm;
                 aParm = new OleDbParameter();
-                aParm = new OleDbParameter();
                 aParm.ParameterName = "PortalID";
                 aParm.OleDbType = OleDbType.Double;
                 aParm.Value = PortalID;
@@ -1008,7 +1001,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
                 OleDbParameter aParm;
                 aParm = new OleDbParameter();
-                aParm = new OleDbParameter();
                 aParm.ParameterName = "PortalID";
                 aParm.OleDbType = OleDbType.Double;
                 aParm.Value = PortalID;
@@ -1080,7 +1072,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                 sb.Append("ORDER BY PAY005.I_PAY005PK ");
 
                 OleDbParameter aParm;
-                aParm = new OleDbParameter();
                 aParm = new OleDbParameter();
                 aParm.ParameterName = "PortalID";
                 aParm.OleDbType = OleDbType.Double;
@@ -1216,7 +1207,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
                     OleDbParameter aParm;
                     aParm = new OleDbParameter();
-                    aParm = new OleDbParameter();
                     aParm.ParameterName = "Identifier";
                     aParm.OleDbType = OleDbType.Double;
                     aParm.Value = Identifier;
@@ -1289,7 +1279,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             bool addSuccess = false;
 
-            OleDbDataAdapter webDataAdapter = new OleDbDataAdapter();
             OleDbCommand webCommand = new OleDbCommand();
             OleDbConnection webConnection = new OleDbConnection();
 
@@ -1312,7 +1301,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append("?, ?, ?, ?)");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "Identifier";
                     aParm.OleDbType = OleDbType.Double;
@@ -1361,10 +1349,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             finally
             {
                 webConnection.Close();
-                webDataAdapter.Dispose();
                 webCommand = null;
                 webConnection = null;
-                webDataAdapter = null;
             }
             #endregion
 
@@ -1402,7 +1388,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append(" ORDER BY PAY005.C_DESCRIPTION ");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "PortalID";
                     aParm.OleDbType = OleDbType.Double;
@@ -1485,7 +1470,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
                     OleDbParameter aParm;
                     aParm = new OleDbParameter();
-                    aParm = new OleDbParameter();
                     aParm.ParameterName = "PortalID";
                     aParm.OleDbType = OleDbType.Double;
                     aParm.Value = PortalID;
@@ -1540,7 +1524,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             bool deleteSuccess = false;
 
-            OleDbDataAdapter webDataAdapter = new OleDbDataAdapter();
             OleDbCommand webCommand = new OleDbCommand();
             OleDbConnection webConnection = new OleDbConnection();
 
@@ -1559,7 +1542,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append("DELETE FROM PARAMETER WHERE I_TRANSACTIONID = ? AND C_SOURCE = ?");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "Identifier";
                     aParm.OleDbType = OleDbType.Double;
@@ -1598,10 +1580,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             finally
             {
                 webConnection.Close();
-                webDataAdapter.Dispose();
                 webCommand = null;
                 webConnection = null;
-                webDataAdapter = null;
             }
             #endregion
 
@@ -1622,7 +1602,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
 
             bool deleteSuccess = false;
 
-            OleDbDataAdapter webDataAdapter = new OleDbDataAdapter();
             OleDbCommand webCommand = new OleDbCommand();
             OleDbConnection webConnection = new OleDbConnection();
 
@@ -1641,7 +1620,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append("DELETE FROM PARAMETER WHERE DATEENTERED < ?");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "Identifier";
                     // DBTimeStamp keeps the time of day, so the cut-off is not rounded to
@@ -1673,13 +1651,11 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             finally
             {
                 webConnection.Close();
-                webDataAdapter.Dispose();
                 webCommand = null;
                 webConnection = null;
-                webDataAdapter = null;
             }
             #endregion
-            WriteLog(String.Format("DataUtilities::DeleteOldParameters - finished"),
+            WriteLog("DataUtilities::DeleteOldParameters - finished",
                 System.Diagnostics.TraceEventType.Information, "Information");
             return deleteSuccess;
         }
@@ -1723,7 +1699,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append("WHERE EXTSOURCE = ? ");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "Source";
                     aParm.OleDbType = OleDbType.VarChar;
@@ -1772,7 +1747,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                 parameters.ToString(), System.Diagnostics.TraceEventType.Information, "Information");
 
             double idCounter = 0;
-            OleDbDataAdapter webDataAdapter = new OleDbDataAdapter();
             OleDbCommand webCommand = new OleDbCommand();
             OleDbConnection webConnection = new OleDbConnection();
 
@@ -1795,7 +1769,6 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
                     sb.Append("GetCounter");
 
                     OleDbParameter aParm;
-                    aParm = new OleDbParameter();
                     aParm = new OleDbParameter();
                     aParm.ParameterName = "@counter_code";
                     aParm.OleDbType = OleDbType.VarChar;
@@ -1845,10 +1818,8 @@ namespace Advanced.WebService.PaymentGateway.DataProvider
             }
             finally
             {
-                webDataAdapter.Dispose();
                 webCommand = null;
                 webConnection = null;
-                webDataAdapter = null;
             }
 
             // Zero means no counter was obtained, whether from an invalid key or a failure. A
